@@ -1,0 +1,117 @@
+using MelveVo.Plugin.Payments.PayPlugPayment.Domain.Api;
+using Nop.Core;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Discounts;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Stores;
+using Nop.Core.Domain.Tax;
+using Nop.Core.Domain.Vendors;
+using Nop.Core.Http.Extensions;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Discounts;
+using Nop.Services.Helpers;
+using Nop.Services.Html;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Media;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
+using Nop.Services.Shipping;
+using Nop.Services.Stores;
+using Nop.Services.Tax;
+using Nop.Services.Vendors;
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
+{
+    public partial class PayPlugPaymentManager : IPayPlugPaymentManager
+    {
+        /// <summary>
+        /// Handle a successful payment paid with a saved payment method.
+        /// - register the usage of the payment method on a recurring order (save an order note)
+        /// - if enabled, save the card for future payments
+        /// </summary>
+        /// <param name="payment">Payment object</param>
+        /// <param name="order">Order</param>
+        public async Task ProcessSuccessedPaymentAsync(Domain.Api.PayPlugPayment payment, Order order, PayPlugPaymentSettings settings)
+        {
+            var card = payment.Card;
+
+            if (card == null || !IsWalletPaymentMethod(card.Id))
+                return;
+
+            //log usage of the payment method on a recurring order
+            if (await IsRecurringOrderAsync(order) &&
+                !string.Equals(order.SubscriptionTransactionId, card.Id, StringComparison.OrdinalIgnoreCase))
+            {
+                var updatedOrder = await _orderService.GetOrderByIdAsync(order.Id);
+                order = updatedOrder;
+                order.SubscriptionTransactionId = card.Id;
+                await _orderService.UpdateOrderAsync(order);
+
+                await SaveOrderNoteAsync(order, $"Pay with saved method {card.Id} - {card.Display}");
+            }
+
+            //card saving is enabled
+            if (settings.AllowSaveCard)
+            {
+                var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
+
+                if (customer is not null && await _customerService.IsRegisteredAsync(customer))
+                {
+                    //get all metadata already attached to a card for this customer (to find out whether this card is already saved)
+                    var metadata = await _genericAttributeService
+                        .GetAttributeAsync<string>(customer, GetCustomerAttributeKey(settings), order.StoreId);
+
+                    if (string.IsNullOrWhiteSpace(metadata) || !metadata.Contains(card.Id))
+                    {
+                        await SavePaymentMethodAsync(customer, order.StoreId, settings, card);
+
+                        await SaveOrderNoteAsync(order, $"Register the payment method {card.Id} - {card.Display}");
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Save an order note about the card used on the order
+        /// </summary>
+        public async Task SaveOrderUseCardNoteAsync(Order order, string method)
+        {
+            if (string.IsNullOrWhiteSpace(method))
+                return;
+
+            var customValues = new CustomValues();
+            customValues.FillByXml(order.CustomValuesXml, false);
+
+            string customname = await _localizationService.GetResourceAsync(PayPlugPaymentDefaults.UseCardNoteLocaleKey);
+
+            if (string.IsNullOrWhiteSpace(customname))
+            {
+                customname = "Used payment card";
+            }
+
+            if (!customValues.Any(p => p.Key == customname))
+            {
+                customValues[customname] = method;
+                var updatedOrder = await _orderService.GetOrderByIdAsync(order.Id);
+                order = updatedOrder;
+                order.CustomValuesXml = customValues.SerializeToXml();
+                await _orderService.UpdateOrderAsync(order);
+            }
+        }
+    }
+}
