@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
         /// <summary>
         /// The PayPlug REST API base url.
         /// </summary>
-        public static string ApiBaseUrl { get; } = "https://api.payplug.com";
+        public static string ApiBaseUrl { get; } = Environment.GetEnvironmentVariable("PAYPLUG_API_BASE_URL") ?? "https://api.payplug.com";
 
         /// <summary>
         /// The PayPlug REST API version.
@@ -25,9 +25,54 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
         public static string UserAgent { get; } = "MelveVo-PayPlug/" + PluginLog.ReleaseVersion + " (nopCommerce)";
 
         /// <summary>
+        /// The authentication scheme of the secret API key.
+        /// </summary>
+        public static string AuthenticationScheme { get; } = "Bearer";
+
+        /// <summary>
+        /// The media type of API requests and responses.
+        /// </summary>
+        public static string JsonMediaType { get; } = "application/json";
+
+        /// <summary>
+        /// The header carrying the API version.
+        /// </summary>
+        public static string ApiVersionHeader { get; } = "PayPlug-Version";
+
+        /// <summary>
+        /// The header carrying the user agent.
+        /// </summary>
+        public static string UserAgentHeader { get; } = "User-Agent";
+
+        /// <summary>
+        /// The payments endpoint.
+        /// </summary>
+        public static string PaymentsEndpoint { get; } = "/v1/payments/";
+
+        /// <summary>
+        /// The saved cards endpoint.
+        /// </summary>
+        public static string CardsEndpoint { get; } = "/v1/cards/";
+
+        /// <summary>
+        /// The message of a call made without API key.
+        /// </summary>
+        public static string ApiKeyMissing { get; } = "The PayPlug API key is not configured.";
+
+        /// <summary>
+        /// The prefix of payment identifiers.
+        /// </summary>
+        public static string TokenIdPrefix { get; } = "pay_";
+
+        /// <summary>
+        /// The prefix of saved card identifiers.
+        /// </summary>
+        public static string SavedCardIdPrefix { get; } = "card_";
+
+        /// <summary>
         /// The PayPlug integrated payment javascript library.
         /// </summary>
-        public static string IntegratedPaymentScriptUrl { get; } = "https://api.payplug.com/js/1.2/form.js";
+        public static string IntegratedPaymentScriptUrl { get; } = ApiBaseUrl + "/js/1.2/form.js";
 
         /// <summary>
         /// The integration identifier announced on payment creation.
@@ -119,6 +164,16 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
         public static string SaveCardCustomValue { get; } = "isPayplugSave_Yes";
 
         /// <summary>
+        /// The form value of a selection that saves the card of this payment.
+        /// </summary>
+        public static string SaveCardOneTimeElement { get; } = "save_card_one_time";
+
+        /// <summary>
+        /// The form value of a save-card check box of earlier forms.
+        /// </summary>
+        public static string SaveCardLegacyElement { get; } = "true";
+
+        /// <summary>
         /// The attribute holding the recorded PayPlug card identifier per customer and store.
         /// </summary>
         public static string SavedCardAttribute { get; } = "ZENDATRA.PayPlug.CardId";
@@ -152,6 +207,66 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
         /// The metadata key carrying the capture mode used for the payment.
         /// </summary>
         public static string MetadataMode { get; } = "melvevo_nop_mode";
+
+        #endregion
+
+        #region Descriptions, resources and views
+
+        /// <summary>
+        /// The placeholder of the payment amount in the payment description.
+        /// </summary>
+        public static string DescriptionAmountPlaceholder { get; } = "{AMOUNT}";
+
+        /// <summary>
+        /// The payment description used when none is configured.
+        /// </summary>
+        public static string DefaultDescription { get; } = "Order {AMOUNT}";
+
+        /// <summary>
+        /// The prefix of the plugin's resource strings.
+        /// </summary>
+        public static string ResourceStringsPrefix { get; } = "Plugins.Payments.PayPlugPayment.";
+
+        /// <summary>
+        /// The resource of an empty shopping cart.
+        /// </summary>
+        public static string SelectedPaymentInfoShoppingCartEmptyLocaleKey { get; } = "Plugins.Payments.PayPlugPayment.SelectedPaymentInfo.ShoppingCartEmpty";
+
+        /// <summary>
+        /// The resource of a shopping cart without total.
+        /// </summary>
+        public static string SelectedPaymentInfoOrderTotalEmptyLocaleKey { get; } = "Plugins.Payments.PayPlugPayment.SelectedPaymentInfo.OrderTotalEmpty";
+
+        /// <summary>
+        /// The resource of a recurring order without saved card.
+        /// </summary>
+        public static string SelectedPaymentInfoCardUnavailableLocaleKey { get; } = "Plugins.Payments.PayPlugPayment.SelectedPaymentInfo.CardUnavailable";
+
+        /// <summary>
+        /// The resource naming the card used on an order.
+        /// </summary>
+        public static string UseCardNoteLocaleKey { get; } = "Plugins.Payments.PayPlugPayment.UseCardNote";
+
+        /// <summary>
+        /// The view of the checkout payment form.
+        /// </summary>
+        public static string ShowFormViewPath { get; } = "PaymentInfo";
+
+        /// <summary>
+        /// The source named in the plugin's log file.
+        /// </summary>
+        public static string ZendatraLogSource { get; } = "PayPlugPaymentManager";
+
+        /// <summary>
+        /// The PayPlug delivery types of an address.
+        /// </summary>
+        public static class DeliveryType
+        {
+            public const string BillingAddress = "BILLING";
+            public const string NewAddress = "NEW";
+            public const string ShipToStore = "SHIP_TO_STORE";
+            public const string Other = "OTHER";
+        }
 
         #endregion
 

@@ -476,7 +476,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
 
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}Admin/PayPlugPayment/Configure";
+            return $"{_webHelper.GetStoreLocation()}Admin/PayPlugPaymentSettings/Configure";
         }
     }
 }

@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Payments.PayPlugPayment.Domain;
 using MelveVo.Plugin.Payments.PayPlugPayment.Services;
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc;
@@ -51,7 +52,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Components
             var settings = await _payPlugPaymentManager.LoadSettingsAsync(storeScope);
 
             // Only integrated flow needs the JS library
-            if (settings.PaymentFlow != PaymentFlow.HostedFields || !settings.UseIntegratedPayment)
+            if (settings.PaymentFlow != PaymentFlow.DirectCheckout || !settings.UseIntegratedPayment)
             {
                 return Content("");
             }

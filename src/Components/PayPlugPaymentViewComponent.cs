@@ -271,9 +271,9 @@ public class PayPlugPaymentViewComponent : NopViewComponent
         IList<string> methodIds;
         try
         {
-            methodIds    = await _payPlugPaymentManager.GetAvailableMethodsAsync(
-                                   settings, amountEurCents, customer,
-                                   store, billingAddress, cart, isRecurring);
+            methodIds    = await _payPlugPaymentManager.GetPaymentMethodsAsync(
+                                   settings, store, customer,
+                                   cart, amountEurCents, billingAddress, isRecurring);
         }
         catch (Exception ex)
         {

@@ -168,7 +168,7 @@ public class PayPlugPaymentController(
     /// <param name="orderId">nopCommerce order identifier.</param>
     private string CreateOrderCreationUrl(int orderId)
     {
-        return Url.RouteUrl("Plugin.ZENDATRA.PayPlug", new { orderId = orderId });
+        return Url.RouteUrl(PayPlugDefaults.RedirectHandlerRoute, new { orderId = orderId });
     }
 
     /// <summary>
@@ -241,7 +241,7 @@ public class PayPlugPaymentController(
         if (!retryWhileOpen)
             return payment;
 
-        for (var attempt = 0; attempt < 3 && PayPlugPaymentStatus.FromPayment(payment) == PayPlugPaymentStatus.Created; attempt++)
+        for (var attempt = 0; attempt < 3 && PayPlugPaymentStatus.FromPayment(payment) == PayPlugPaymentStatus.Open; attempt++)
         {
             await Task.Delay(1500);
             payment = await _payPlugPaymentManager.GetPaymentAsync(paymentId, storeId);
@@ -379,7 +379,7 @@ public class PayPlugPaymentController(
                 if (existingPayment != null)
                 {
                     var existingStatus = PayPlugPaymentStatus.FromPayment(existingPayment);
-                    if (existingStatus == PayPlugPaymentStatus.Created && !string.IsNullOrWhiteSpace(existingPayment.PaymentUrl))
+                    if (existingStatus == PayPlugPaymentStatus.Open && !string.IsNullOrWhiteSpace(existingPayment.PaymentUrl))
                         return Redirect(existingPayment.PaymentUrl);
 
                     if (PayPlugPaymentStatus.IsStarted(existingStatus))
@@ -859,7 +859,7 @@ public class PayPlugPaymentController(
         if (payment != null && PayPlugPaymentStatus.IsStarted(PayPlugPaymentStatus.FromPayment(payment)))
             return RedirectToRoute(PayPlugDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
 
-        if (payment != null && PayPlugPaymentStatus.FromPayment(payment) == PayPlugPaymentStatus.Created)
+        if (payment != null && PayPlugPaymentStatus.FromPayment(payment) == PayPlugPaymentStatus.Open)
             await _payPlugPaymentManager.AbortAbandonedPaymentAsync(paymentId, order?.StoreId ?? store.Id);
 
         if (order != null)

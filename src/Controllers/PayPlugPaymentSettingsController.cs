@@ -70,7 +70,7 @@ public class PayPlugPaymentSettingsController : BaseAdminController
             await _zendatraLogger.LogMessageAsync(message);
     }
 
-    private string GetViewName(string viewName) => PluginLog.Folder + "/Views/" + viewName + ".cshtml";
+    private string GetViewName(string viewName) => PluginLog.Folder + "Views/" + viewName + ".cshtml";
 
     private void ErrorNotification(string message, bool encode = true) => _notificationService.ErrorNotification(message, encode);
 
@@ -225,7 +225,7 @@ public class PayPlugPaymentSettingsController : BaseAdminController
         payPlugPaymentSettings.CreateOrderMode           = (CreateOrderMode) model.CreateOrderModeId;
         payPlugPaymentSettings.PaymentFlow               = (PaymentFlow) model.PaymentFlowId;
 
-        if (payPlugPaymentSettings.PaymentFlow == PaymentFlow.Redirect)
+        if (payPlugPaymentSettings.PaymentFlow == PaymentFlow.HostedCheckout)
         {
             payPlugPaymentSettings.CreateOrderMode = CreateOrderMode.AfterPayment;
         }

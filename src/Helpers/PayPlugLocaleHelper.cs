@@ -45,7 +45,7 @@ public static class PayPlugLocaleHelper
     /// </summary>
     private static readonly Dictionary<string, string[]> MobilePrefixes = new()
     {
-        ["33"] = new[] { "06", "07" }
+        ["33"] = new[] { "6", "7" }
     };
 
     /// <summary>

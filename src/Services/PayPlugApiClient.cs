@@ -66,7 +66,7 @@ public class PayPlugApiClient : IPayPlugApiClient
     {
         if (string.IsNullOrWhiteSpace(apiKey))
         {
-            throw new PayPlugException(401, PayPlugDefaults.ApiKeyMissing);
+            throw new PayPlugException(401, PayPlugDefaults.ApiKeyMissing, null, null, null);
         }
     }
 
@@ -74,7 +74,7 @@ public class PayPlugApiClient : IPayPlugApiClient
     {
         if (string.IsNullOrWhiteSpace(value))
         {
-            throw new PayPlugException(400, $"PayPlug {fieldName} is missing.");
+            throw new PayPlugException(400, $"PayPlug {fieldName} is missing.", null, null, null);
         }
 
         return Uri.EscapeDataString(value.Trim());

@@ -20,7 +20,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         note.AppendLine($"Payment id: {payment.Id}");
         note.AppendLine($"Mode: {payment.Mode}");
         note.AppendLine($"Payment status label: {PayPlugPaymentStatus.FromPayment(payment)}");
-        note.AppendLine($"Behavior: {ResolveBehavior(payment)}");
+        note.AppendLine($"Behavior: {payment.GetMetadata(PayPlugDefaults.MetadataMode)}");
         note.AppendLine($"Amount: {PayPlugMoney.Format(payment.Amount, payment.Currency)}");
 
         if (payment.AmountRefunded is > 0)

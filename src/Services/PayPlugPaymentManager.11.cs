@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Payments.PayPlugPayment.Domain.Api;
-using MelveVo.Plugin.Payments.PayPlugPayment.Integration.Abstractions;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Orders;
@@ -8,6 +7,8 @@ using System.Globalization;
 using System.Text;
 
 namespace MelveVo.Plugin.Payments.PayPlugPayment.Services;
+
+using PayPlugPayment = MelveVo.Plugin.Payments.PayPlugPayment.Domain.Api.PayPlugPayment;
 
 public partial class PayPlugPaymentManager : IPayPlugPaymentManager
 {
@@ -104,22 +105,22 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         if (Math.Abs(
                 order.OrderTotal -
                 totalRefundedAmount) < 0.01m
-            && _paymentService.CanRefundOffline(order))
+            && _orderProcessingService.CanRefundOffline(order))
         {
             // Remboursement total
-            await _paymentService.RefundOfflineAsync(order);
+            await _orderProcessingService.RefundOfflineAsync(order);
 
             await SaveOrderNoteAsync(
                 order,
                 $"Remboursement PayPlug identifié {payment.Id} : {amountRefunded}. Commande remboursée dans NOP.",
                 false);
         }
-        else if (_paymentService.CanPartiallyRefundOffline(
+        else if (_orderProcessingService.CanPartiallyRefundOffline(
                      order,
                      amountRefundedDelta))
         {
             // Remboursement partiel
-            await _paymentService.PartiallyRefundOfflineAsync(
+            await _orderProcessingService.PartiallyRefundOfflineAsync(
                 order,
                 amountRefundedDelta);
 
@@ -193,9 +194,9 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             var amountDiff =
                 Math.Abs(paymentEurAmount - convertedAmount);
 
-            if (IsDebugEnabled)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync(
+                await LogAsync(
                     $"PayPlug montant contrôlé : OrderId={order.Id}, " +
                     $"OrderTotal={order.OrderTotal}, " +
                     $"convertedAmount={convertedAmount}, " +

@@ -37,72 +37,71 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             var apiKey = GetApiKey(settings);
             // 2.Resolution=> [ui data ]
             selection ??= GetSelectionFromOrder(order);
-            if (settings.PaymentFlow != PaymentFlow.Embedded)
+            if (settings.PaymentFlow != PaymentFlow.DirectCheckout)
                 selection = new PayPlugMethodSelection(); // ==> reste ==> forcee ==> redirect 
             // 3. Construire la demande POST api paiement
 
             var amountCents = await ToEurCentsAsync(order.OrderTotal, order);
-            var language = await GetLanguageCodeAsync(order.CustomerLanguageId);
-            var billingAddress = await se.GetAddressByIdAsync(order.BillingAddressId);
-            var shippingAddress = order.ShippingAddressId.HasValue ? await se.GetAddressByIdAsync(order.ShippingAddressId.Value) : null;
+            var language = await ResolveLanguageAsync(order.CustomerLanguageId);
+            var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
+            var shippingAddress = order.ShippingAddressId.HasValue ? await _addressService.GetAddressByIdAsync(order.ShippingAddressId.Value) : null;
             var requiresShipping = order.ShippingStatus != ShippingStatus.ShippingNotRequired;
-            var (billing, shipping) = await BuildAddressPairAsync(billingAddress, shippingAddress, requiresShipping, order.PickupInStore,
-                customer?.Email, language);
+            var (billing, shipping) = await BuildAddressesAsync(billingAddress, customer?.Email, language, shippingAddress, requiresShipping, order.PickupInStore);
             var recurring = await IsRecurringOrderAsync(order);
 
-            var request = await BuildPaymentRequestAsync(settings, amountCents, FormatOrderNumber(settings, order.CustomOrderNumber),
-                 billing, shipping, returnUrl, cancelUrl, BuildOrderMetadata(order.OrderGuid, customer, store, CreateOrderMode.BeforePayment.ToString()), selection, customer, store, recurring);
+            var request = await BuildCreatePaymentRequestAsync(selection, BuildDescription(settings, order.CustomOrderNumber),
+                 billing, shipping, settings, BuildMetadata(order.OrderGuid, customer, store, CreateOrderMode.BeforePayment.ToString()), returnUrl, cancelUrl, amountCents, customer, store, recurring);
 
             var isOney = PayPlugMethodId.IsOney(selection.Method);
             // SDK v3 & Api: paymentContext ne doit etre transmis que pour Oney (3X/4X). [v3.4]
-            if (isOney) request.PaymentContext = await BuildOrderPaymentContextAsync(order, store, amountCents, settings);
-            if (tb)
+            if (isOney) request.PaymentContext = await GetContextAsync(order, store, amountCents, settings);
+            if (_showDebugInfo)
             {
                 await LogAsync($"PayPlug payment for order #{order.Id}: amount={amountCents}, authorize={request.AuthorizedAmount.HasValue}, flow={settings.PaymentFlow}, method={selection.Method ?? "(none)"}, integration={request.Integration != null}, recurring={recurring}");
             }
-            return await CreatePaymentCoreAsync(request, apiKey, isOney, recurring);
+            return await RequestCreatePaymentAsync(request, apiKey, recurring, isOney);
         }
         public virtual async Task<PayPlugPayment> CreatePaymentForCartAsync(IList<ShoppingCartItem> cart, Customer customer,
             Store store, Guid orderGuid, string returnUrl, string cancelUrl,
             PayPlugMethodSelection selection = null)
         {
             if (cart == null || !cart.Any())
-                throw new NopException(await sr.GetResourceAsync(PayPlugDefaults.SelectedPaymentInfoShoppingCartEmptyLocaleKey));
+                throw new NopException(await _localizationService.GetResourceAsync(PayPlugDefaults.SelectedPaymentInfoShoppingCartEmptyLocaleKey));
 
             var settings = await LoadSettingsAsync(store.Id);
             var apiKey = GetApiKey(settings);
             // 2- Resolutiom data place-commande
             selection ??= new PayPlugMethodSelection();
-            if (settings.PaymentFlow != PaymentFlow.Embedded)
+            if (settings.PaymentFlow != PaymentFlow.DirectCheckout)
                 selection = new PayPlugMethodSelection(); // => reste => force => redirect .
 
-            var cartTotal = (await so.GetShoppingCartTotalAsync(cart)).Item1;
+            var cartTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart)).Item1;
             if (!cartTotal.HasValue)
-                throw new NopException(await sr.GetResourceAsync(PayPlugDefaults.SelectedPaymentInfoOrderTotalEmptyLocaleKey));
+                throw new NopException(await _localizationService.GetResourceAsync(PayPlugDefaults.SelectedPaymentInfoOrderTotalEmptyLocaleKey));
 
             var amountCents = await ToEurCentsAsync(cartTotal.Value, null);
-            var language = await GetLanguageCodeAsync(0);
-            var billingAddress = await sf.GetCustomerBillingAddressAsync(customer);
-            var requiresShipping = await sn.ShoppingCartRequiresShippingAsync(cart);
-            var shippingAddress = requiresShipping ? await sf.GetCustomerShippingAddressAsync(customer) : null;
-            var pickupPointsDto = await sg.GetAttributeAsync<PickupPoint>(
+            var language = await ResolveLanguageAsync(0);
+            var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
+            var requiresShipping = await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart);
+            var shippingAddress = requiresShipping ? await _customerService.GetCustomerShippingAddressAsync(customer) : null;
+            var pickupPointsDto = await _genericAttributeService.GetAttributeAsync<PickupPoint>(
             customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
-            var (billing, shipping) = await BuildAddressPairAsync(billingAddress, shippingAddress, requiresShipping,
-                pickupPointsDto != null, customer?.Email, language);
+            var (billing, shipping) = await BuildAddressesAsync(billingAddress, customer?.Email, language, shippingAddress, requiresShipping,
+                pickupPointsDto != null);
             var recurring = await IsRecurringCartAsync(cart);
 
             var idOrder = orderGuid.ToString("N")[..8].ToUpperInvariant();
-            var request = await BuildPaymentRequestAsync(settings, amountCents, FormatOrderNumber(settings, idOrder), billing,
-                 shipping, returnUrl, cancelUrl, BuildOrderMetadata(orderGuid, customer, store, CreateOrderMode.AfterPayment.ToString()), selection, customer, store, recurring);
+            var request = await BuildCreatePaymentRequestAsync(selection, BuildDescription(settings, idOrder), billing,
+                 shipping, settings, BuildMetadata(orderGuid, customer, store, CreateOrderMode.AfterPayment.ToString()), returnUrl, cancelUrl, amountCents, customer, store, recurring);
             var isOney = PayPlugMethodId.IsOney(selection.Method);
             // SDK v3 & Api: paymentContext ne doit etre transmis que pour Oney (3X/4X). [v3.4]
-            if (isOney) request.PaymentContext = await BuildPaymentContextAsync(cart, customer, store, amountCents, settings);
+            if (isOney) request.PaymentContext = await GetContextAsync(cart, customer, store, amountCents, settings);
 
-            if (tb)
+            if (_showDebugInfo)
             {
                 await LogAsync($"PayPlug payment for cart guid={orderGuid}: amount={amountCents}, authorize={request.AuthorizedAmount.HasValue}, flow={settings.PaymentFlow}, method={selection.Method ?? "(none)"}, integration={request.Integration != null}, recurring={recurring}");
             }
-            return await CreatePaymentCoreAsync(request, apiKey, isOney, recurring);
+            return await RequestCreatePaymentAsync(request, apiKey, recurring, isOney);
         }
 
         public virtual async Task<PayPlugPayment> CreateRecurringPaymentAsync(ProcessPaymentRequest processPaymentRequest,
@@ -116,69 +115,69 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
 
             var apiKey = GetApiKey(settings);
             // 2- Recuperation carte
-            var customer = await sf.GetCustomerByIdAsync(initialOrder.CustomerId);
-            var store = await sw.GetCurrentStoreAsync();
-            var cardId = IsCardReference(initialOrder.SubscriptionTransactionId) ? initialOrder.SubscriptionTransactionId : null;
-            if (cardId is null && HasValue(initialOrder.AuthorizationTransactionId))
+            var customer = await _customerService.GetCustomerByIdAsync(initialOrder.CustomerId);
+            var store = await _storeContext.GetCurrentStoreAsync();
+            var cardId = IsSavedCardId(initialOrder.SubscriptionTransactionId) ? initialOrder.SubscriptionTransactionId : null;
+            if (cardId is null && !string.IsNullOrWhiteSpace(initialOrder.AuthorizationTransactionId))
             {
-                var sourcePayment = await sd.GetPaymentAsync(initialOrder.AuthorizationTransactionId, apiKey);
-                if (IsCardReference(sourcePayment?.Card?.Id)) cardId = sourcePayment.Card.Id;
+                var sourcePayment = await _apiClient.GetPaymentAsync(initialOrder.AuthorizationTransactionId, apiKey);
+                if (IsSavedCardId(sourcePayment?.Card?.Id)) cardId = sourcePayment.Card.Id;
             }
             if (cardId is null)
-                throw new NopException(await sr.GetResourceAsync(PayPlugDefaults.SelectedPaymentInfoCardUnavailableLocaleKey));
+                throw new NopException(await _localizationService.GetResourceAsync(PayPlugDefaults.SelectedPaymentInfoCardUnavailableLocaleKey));
             // 4 debit en cours
             var orderTotal = processPaymentRequest.OrderTotal > decimal.Zero ? processPaymentRequest.OrderTotal : initialOrder.OrderTotal;
             var amountCents = await ToEurCentsAsync(orderTotal, initialOrder);
-            var language = await GetLanguageCodeAsync(initialOrder.CustomerLanguageId);
-            var billingAddress = await se.GetAddressByIdAsync(initialOrder.BillingAddressId);
-            var shippingAddress = initialOrder.ShippingAddressId.HasValue ? await se.GetAddressByIdAsync(initialOrder.ShippingAddressId.Value) : null;
-            var (billing, shipping) = await BuildAddressPairAsync(billingAddress, shippingAddress, initialOrder.ShippingStatus != ShippingStatus.ShippingNotRequired,
-                initialOrder.PickupInStore, customer?.Email, language);
+            var language = await ResolveLanguageAsync(initialOrder.CustomerLanguageId);
+            var billingAddress = await _addressService.GetAddressByIdAsync(initialOrder.BillingAddressId);
+            var shippingAddress = initialOrder.ShippingAddressId.HasValue ? await _addressService.GetAddressByIdAsync(initialOrder.ShippingAddressId.Value) : null;
+            var (billing, shipping) = await BuildAddressesAsync(billingAddress, customer?.Email, language, shippingAddress, initialOrder.ShippingStatus != ShippingStatus.ShippingNotRequired,
+                initialOrder.PickupInStore);
             // Abonnement => debit deja autorise par PayPlug => pas d'autorisation a nouveau
             var request = new PayPlugCreatePaymentRequest
             {
                 Amount = amountCents,
                 Currency = PayPlugDefaults.Currency,
-                Description = FormatOrderNumber(settings, initialOrder.CustomOrderNumber + " (recurring)"),
+                Description = BuildDescription(settings, initialOrder.CustomOrderNumber + " (recurring)"),
                 Billing = billing,
                 Shipping = shipping,
                 NotificationUrl = GetWebhookUrl(settings),
-                Metadata = BuildOrderMetadata(processPaymentRequest.OrderGuid, customer, store, "recurring"),
+                Metadata = BuildMetadata(processPaymentRequest.OrderGuid, customer, store, "recurring"),
                 PaymentMethod = cardId,
                 Initiator = "MERCHANT"
             };
-            if (tb)
+            if (_showDebugInfo)
             {
                 await LogAsync($"PayPlug recurring payment order #{initialOrder.Id} guid={processPaymentRequest.OrderGuid}: amount={amountCents}, card={cardId}");
             }
-            return await CreatePaymentCoreAsync(request, apiKey, false, true);
+            return await RequestCreatePaymentAsync(request, apiKey, true, false);
         }
 
         public virtual async Task AbortAbandonedPaymentAsync(string paymentId, int storeId)
         {
-            if (!HasValue(paymentId)) return;
+            if (string.IsNullOrWhiteSpace(paymentId)) return;
             try
             {
                 var settings = await LoadSettingsAsync(storeId);
                 var apiKey = GetApiKey(settings);
-                var payment = await sd.GetPaymentAsync(paymentId, apiKey);
-                if (PayPlugPaymentStatus.FromPayment(payment) == PayPlugDefaults.TransactionStatusCreated)
+                var payment = await _apiClient.GetPaymentAsync(paymentId, apiKey);
+                if (PayPlugPaymentStatus.FromPayment(payment) == PayPlugPaymentStatus.Open)
                 {
-                    await sd.AbortPaymentAsync(paymentId, apiKey);
-                    if (tb) await LogAsync($"PayPlug expired before browsing, aborted order {paymentId})");
+                    await _apiClient.AbortPaymentAsync(paymentId, apiKey);
+                    if (_showDebugInfo) await LogAsync($"PayPlug expired before browsing, aborted order {paymentId})");
                 }
             }
             catch (Exception exception)
             {
                 // Non bloquant
-                if (tb) await LogAsync($"PayPlug has failed to expire payment {paymentId}: {exception.Message}");
+                if (_showDebugInfo) await LogAsync($"PayPlug has failed to expire payment {paymentId}: {exception.Message}");
             }
         }
 
         public virtual async Task<PayPlugPayment> GetPaymentAsync(string paymentId, int storeId, bool? live = null)
         {
             var settings = await LoadSettingsAsync(storeId);
-            return await sd.GetPaymentAsync(paymentId, GetApiKey(settings, live));
+            return await _apiClient.GetPaymentAsync(paymentId, GetApiKey(settings, live));
         }
 
         public virtual Guid? GetOrderGuid(PayPlugPayment payment)
@@ -194,22 +193,22 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             if (!Guid.TryParse(orderGuidstr, out var orderGuid))
                 return null;
 
-            var order = await sl.GetOrderByGuidAsync(orderGuid);
+            var order = await _orderService.GetOrderByGuidAsync(orderGuid);
             for (var i = 0; order == null && i < PayPlugDefaults.OrderLookupRetries; i++)
             {
                 await Task.Delay(PayPlugDefaults.OrderLookupDelayMs);
-                order = await sl.GetOrderByGuidAsync(orderGuid);
+                order = await _orderService.GetOrderByGuidAsync(orderGuid);
             }
 
             if (order != null)
-                order = await sl.GetOrderByIdAsync(order.Id);
+                order = await _orderService.GetOrderByIdAsync(order.Id);
             return order;
         }
 
         private static string BuildPaymentMethodTitle(PayPlugPayment payment)
         {
             var type = payment?.PaymentMethodType;
-            if (!string.IsNullOrWhiteSpace(type) && !IsCardReference(type))
+            if (!string.IsNullOrWhiteSpace(type) && !IsSavedCardId(type))
                 return type;
             if (payment?.Card != null && payment.Card.HasData)
                 return "PayPlug (Card •••• " + payment.Card.Display;

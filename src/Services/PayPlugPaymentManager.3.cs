@@ -31,10 +31,10 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     /// <returns>The payment identifier; null if the order has none</returns>
     private static string GetPaymentId(Order order)
     {
-        if (b(order.AuthorizationTransactionId))
+        if (!string.IsNullOrWhiteSpace(order.AuthorizationTransactionId))
             return order.AuthorizationTransactionId;
 
-        if (b(order.CaptureTransactionId))
+        if (!string.IsNullOrWhiteSpace(order.CaptureTransactionId))
             return order.CaptureTransactionId;
 
         return null;
@@ -67,11 +67,11 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         try
         {
             //perform API request
-            var payment = await sd.CapturePaymentAsync(paymentId, GetApiKey(settings));
+            var payment = await _apiClient.CapturePaymentAsync(paymentId, GetApiKey(settings));
 
             var paymentStatus = PayPlugPaymentStatus.FromPayment(payment);
-            if (tb)
-                await a($"Order #{order.Id}: The PayPlug payment #{paymentId} status: {paymentStatus}");
+            if (_showDebugInfo)
+                await LogAsync($"Order #{order.Id}: The PayPlug payment #{paymentId} status: {paymentStatus}");
 
             if (payment is not { IsPaid: true })
             {
@@ -88,15 +88,15 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         }
         catch (PayPlugException exc)
         {
-            if (tb)
-                await a($"Order #{order.Id}: {exc.Message}");
+            if (_showDebugInfo)
+                await LogAsync($"Order #{order.Id}: {exc.Message}");
 
             result.AddError(exc.Message);
         }
         catch (Exception exc)
         {
-            if (tb)
-                await a($"Order #{order.Id}: {exc.Message}");
+            if (_showDebugInfo)
+                await LogAsync($"Order #{order.Id}: {exc.Message}");
 
             result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
         }
@@ -125,7 +125,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         }
 
         var cacheKey = new CacheKey(string.Format(PayPlugDefaults.RefundInProgressCacheKey, order.Id)) { CacheTime = 5 };
-        await su.SetAsync(cacheKey, true);
+        await _staticCacheManager.SetAsync(cacheKey, true);
 
         try
         {
@@ -145,10 +145,10 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             };
 
             //perform API request
-            var refund = await sd.CreateRefundAsync(paymentId, amount, metadata, GetApiKey(settings));
+            var refund = await _apiClient.CreateRefundAsync(paymentId, amount, metadata, GetApiKey(settings));
 
-            if (tb)
-                await a($"Order #{order.Id}: The refund result for PayPlug payment #{paymentId}: #{refund?.Id}, amount: {refund?.Amount}");
+            if (_showDebugInfo)
+                await LogAsync($"Order #{order.Id}: The refund result for PayPlug payment #{paymentId}: #{refund?.Id}, amount: {refund?.Amount}");
 
             if (refund is null || string.IsNullOrWhiteSpace(refund.Id))
             {
@@ -165,15 +165,15 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         }
         catch (PayPlugException exc)
         {
-            if (tb)
-                await a($"Order #{order.Id}: {exc.Message}");
+            if (_showDebugInfo)
+                await LogAsync($"Order #{order.Id}: {exc.Message}");
 
             result.AddError(exc.Message);
         }
         catch (Exception exc)
         {
-            if (tb)
-                await a($"Order #{order.Id}: {exc.Message}");
+            if (_showDebugInfo)
+                await LogAsync($"Order #{order.Id}: {exc.Message}");
 
             result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
         }
@@ -205,7 +205,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         try
         {
             //retrieve the current payment before aborting it
-            var payment = await sd.GetPaymentAsync(paymentId, apiKey);
+            var payment = await _apiClient.GetPaymentAsync(paymentId, apiKey);
 
             var paymentStatus = PayPlugPaymentStatus.FromPayment(payment);
             if (paymentStatus == "unknown")
@@ -220,7 +220,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             }
             else
             {
-                payment = await sd.AbortPaymentAsync(paymentId, apiKey);
+                payment = await _apiClient.AbortPaymentAsync(paymentId, apiKey);
 
                 await SaveOrderNoteAsync(order, paymentStatus == "not_captured"
                     ? $"The PayPlug payment #{paymentId} was successfully aborted. No amount was captured from customer"
@@ -231,15 +231,15 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         }
         catch (PayPlugException exc)
         {
-            if (tb)
-                await a($"Order #{order.Id}: {exc.Message}");
+            if (_showDebugInfo)
+                await LogAsync($"Order #{order.Id}: {exc.Message}");
 
             result.AddError(exc.Message);
         }
         catch (Exception exc)
         {
-            if (tb)
-                await a($"Order #{order.Id}: {exc.Message}");
+            if (_showDebugInfo)
+                await LogAsync($"Order #{order.Id}: {exc.Message}");
 
             result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
         }

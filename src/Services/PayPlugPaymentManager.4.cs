@@ -6,8 +6,6 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Core.Domain.Tax;
-using Nop.Core.Domain.Vendors;
 using Nop.Core.Infrastructure;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
@@ -50,12 +48,12 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             var settings = await LoadSettingsAsync(order.StoreId);
             var apiKey = GetApiKey(settings);
 
-            var cardId = IsValidCardId(order.SubscriptionTransactionId) ? order.SubscriptionTransactionId : null;
+            var cardId = IsSavedCardId(order.SubscriptionTransactionId) ? order.SubscriptionTransactionId : null;
             if (cardId != null)
             {
                 try
                 {
-                    await sd.DeleteCardAsync(cardId, apiKey);
+                    await _apiClient.DeleteCardAsync(cardId, apiKey);
                 }
                 catch (PayPlugException exc) when (exc.IsNotFound)
                 {
@@ -65,8 +63,8 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
                 await SaveOrderNoteAsync(order, "PayPlug saved card deleted: " + cardId + ".");
 
                 //only forget the customer's saved card when it is the one just deleted
-                var customer = await sf.GetCustomerByIdAsync(order.CustomerId);
-                var store = await sw.GetCurrentStoreAsync();
+                var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
+                var store = await _storeContext.GetCurrentStoreAsync();
                 var savedCard = await GetSavedCardAsync(customer, store, settings);
                 if (savedCard != null && string.Equals(savedCard.Id, cardId, StringComparison.OrdinalIgnoreCase))
                     await ForgetSavedCardAsync(customer, store, settings, false);
@@ -77,7 +75,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         catch (Exception exc)
         {
             //a failed card deletion is worth an order note, but it must never undo the cancellation itself
-            await sy.WarningAsync($"PayPlug: failed to remove the saved card for order {order.Id}: {exc.Message}", exc);
+            await _logger.WarningAsync($"PayPlug: failed to remove the saved card for order {order.Id}: {exc.Message}", exc);
             await SaveOrderNoteAsync(order, "PayPlug - unable to remove the saved card: " + exc.Message, true);
         }
 
@@ -91,8 +89,8 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     /// <returns>Result</returns>
     public virtual async Task<bool> IsRecurringOrderAsync(Order order)
     {
-        var productIds = (await sl.GetOrderItemsAsync(order.Id)).Select(oi => oi.ProductId).Distinct().ToArray();
-        return productIds.Any() && await sj.HasAnyRecurringProductAsync(productIds);
+        var productIds = (await _orderService.GetOrderItemsAsync(order.Id)).Select(oi => oi.ProductId).Distinct().ToArray();
+        return productIds.Any() && await _productService.HasAnyRecurringProductAsync(productIds);
     }
 
     /// <summary>
@@ -102,7 +100,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     /// <returns>Result</returns>
     public virtual async Task<bool> IsRecurringCartAsync(IList<ShoppingCartItem> cart)
     {
-        return cart is not null && cart.Any() && await sn.ShoppingCartIsRecurringAsync(cart);
+        return cart is not null && cart.Any() && await _shoppingCartService.ShoppingCartIsRecurringAsync(cart);
     }
 
     /// <summary>
@@ -116,9 +114,9 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     public virtual async Task SaveOrderNoteAsync(Order order, string note, bool error = false, bool displayToCustomer = false)
     {
         if (error)
-            await sy.ErrorAsync(note);
+            await _logger.ErrorAsync(note);
 
-        await sl.InsertOrderNoteAsync(new OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = note,
@@ -137,25 +135,25 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         switch (PayPlugPaymentStatus.FromPayment(payment))
         {
             case PayPlugPaymentStatus.Expired:
-                return await sr.GetResourceAsync("Plugins.Payments.PayPlugPayment.Notice.Expired");
+                return await _localizationService.GetResourceAsync("Plugins.Payments.PayPlugPayment.Notice.Expired");
 
             case PayPlugPaymentStatus.Canceled:
-                return await sr.GetResourceAsync("Plugins.Payments.PayPlugPayment.Notice.Canceled");
+                return await _localizationService.GetResourceAsync("Plugins.Payments.PayPlugPayment.Notice.Canceled");
 
-            case PayPlugPaymentStatus.Refused:
+            case PayPlugPaymentStatus.Failed:
                 //map the failure code to a readable reason, and keep the PayPlug message as the fallback
                 var failureCode = (payment?.Failure?.Code ?? string.Empty).Trim().ToLowerInvariant();
                 var reason = string.Empty;
                 if (PayPlugFailureCode.All.Contains(failureCode))
-                    reason = await sr.GetResourceAsync($"{PayPlugPaymentDefaults.ResourceStringsPrefix}Failure.{failureCode}", 0, false, string.Empty, true);
+                    reason = await _localizationService.GetResourceAsync($"{PayPlugDefaults.ResourceStringsPrefix}Failure.{failureCode}", 0, false, string.Empty, true);
 
                 if (string.IsNullOrWhiteSpace(reason))
                     reason = payment?.Failure?.Message ?? string.Empty;
 
-                return string.Format(await sr.GetResourceAsync("Plugins.Payments.PayPlugPayment.Notice.Refused"), reason);
+                return string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.PayPlugPayment.Notice.Refused"), reason);
 
             default:
-                return await sr.GetResourceAsync("Plugins.Payments.PayPlugPayment.Notice.Failed");
+                return await _localizationService.GetResourceAsync("Plugins.Payments.PayPlugPayment.Notice.Failed");
         }
     }
 

@@ -35,7 +35,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     {
         var language = await _workContext.GetWorkingLanguageAsync();
 
-        var cartItems = new List<MetadataCartItem>();
+        var cartItems = new List<CartLine>();
         var isDigital = true;
         foreach (var cartItem in cart)
         {
@@ -50,13 +50,13 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
 
             var (price, _) = await _taxService.GetProductPriceAsync(product, subtotal, true, customer);
 
-            cartItems.Add(new MetadataCartItem
+            cartItems.Add(new CartLine
             {
                 Name = await _localizationService.GetLocalizedAsync(product, product => product.Name, language?.Id ?? 0),
-                Url = await GetProductUrlAsync(product.Id, store),
-                Reference = string.IsNullOrWhiteSpace(product.Sku) ? product.Id.ToString() : product.Sku,
+                Brand = await GetBrandNameAsync(product.Id, store),
+                Sku = string.IsNullOrWhiteSpace(product.Sku) ? product.Id.ToString() : product.Sku,
                 Quantity = cartItem.Quantity,
-                Amount = await ToEurCentsAsync(price, null)
+                AmountCents = await ToEurCentsAsync(price, null)
             });
         }
 
@@ -70,9 +70,9 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             : selectedPickupPoint != null ? "pickup_in_store" : "shipping_and_delivery";
 
         var deliveryLabel = shippingOption?.Name;
-        var shippingMethod = string.IsNullOrWhiteSpace(deliveryLabel) ? "UNKNOWN" : Truncate(deliveryLabel!, 100);
+        var shippingMethod = string.IsNullOrWhiteSpace(deliveryLabel) ? "UNKNOWN" : TrimTo(deliveryLabel!, 100);
 
-        return CreateContext(cartItems, amountCents, shippingMethod, delivery, CreateEntitlements(settings), deliveryLabel);
+        return BuildPaymentContext(cartItems, amountCents, shippingMethod, delivery, GetExpectedDeliveryDate(settings), deliveryLabel);
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     /// <returns>The equivalent PayPlug payment context</returns>
     public async Task<PayPlugPaymentContext> GetContextAsync(Order order, Store store, long amountCents, PayPlugPaymentSettings settings)
     {
-        var cartItems = new List<MetadataCartItem>();
+        var cartItems = new List<CartLine>();
         var isDigital = true;
         foreach (var orderItem in await _orderService.GetOrderItemsAsync(order.Id))
         {
@@ -93,22 +93,22 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             if (product?.IsDownload != true)
                 isDigital = false;
 
-            cartItems.Add(new MetadataCartItem
+            cartItems.Add(new CartLine
             {
                 Name = product == null
                     ? $"Product #{orderItem.ProductId}"
                     : await _localizationService.GetLocalizedAsync(product, item => item.Name, order.CustomerLanguageId),
-                Url = await GetProductUrlAsync(orderItem.ProductId, store),
-                Reference = !string.IsNullOrWhiteSpace(product?.Sku) ? product.Sku : orderItem.ProductId.ToString(),
+                Brand = await GetBrandNameAsync(orderItem.ProductId, store),
+                Sku = !string.IsNullOrWhiteSpace(product?.Sku) ? product.Sku : orderItem.ProductId.ToString(),
                 Quantity = orderItem.Quantity,
-                Amount = await ToEurCentsAsync(orderItem.PriceInclTax, order)
+                AmountCents = await ToEurCentsAsync(orderItem.PriceInclTax, order)
             });
         }
 
         var delivery = isDigital && cartItems.Any() ? "digital_goods" : order.PickupInStore ? "pickup_in_store" : "shipping_and_delivery";
-        var shippingMethod = string.IsNullOrWhiteSpace(order.ShippingMethod) ? "UNKNOWN" : Truncate(order.ShippingMethod, 100);
+        var shippingMethod = string.IsNullOrWhiteSpace(order.ShippingMethod) ? "UNKNOWN" : TrimTo(order.ShippingMethod, 100);
 
-        return CreateContext(cartItems, amountCents, shippingMethod, delivery, CreateEntitlements(settings), order.ShippingMethod);
+        return BuildPaymentContext(cartItems, amountCents, shippingMethod, delivery, GetExpectedDeliveryDate(settings), order.ShippingMethod);
     }
     #endregion
 }

@@ -54,7 +54,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             HostedPayment = new PayPlugHostedPayment { ReturnUrl = returnUrl, CancelUrl = cancelUrl }
         };
 
-        if (IsFinalizationPending(settings, id))
+        if (IsDeferredCapture(settings, id))
             request.AuthorizedAmount = amountCents;
         else
             request.Amount = amountCents;
@@ -103,10 +103,9 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     {
         try
         {
-            return await RequestNoMaterAsync(HttpMethod.Post, PayPlugDefaults.PaymentsEndpoint, apiKey, request);
+            return await _apiClient.CreatePaymentAsync(request, apiKey);
         }
-        catch (NopException ex) when (recurring &&
-                                      ex.Message.Contains(" / 403 / ", StringComparison.OrdinalIgnoreCase))
+        catch (PayPlugException ex) when (recurring && ex.IsForbidden)
         {
             await _logger.ErrorAsync(
                 PluginLog.Prefixed(
@@ -115,10 +114,9 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
 
             request.SaveCard = null;
             request.AllowSaveCard = null;
-            return await RequestNoMaterAsync(HttpMethod.Post, PayPlugDefaults.PaymentsEndpoint, apiKey, request);
+            return await _apiClient.CreatePaymentAsync(request, apiKey);
         }
-        catch (NopException ex) when (PayPlugMethodId.IsSavedCard(request.PaymentMethod) &&
-                                      ex.Message.Contains(" / 404 / ", StringComparison.OrdinalIgnoreCase))
+        catch (PayPlugException ex) when (IsSavedCardId(request.PaymentMethod) && ex.IsNotFound)
         {
             await _logger.ErrorAsync(
                 PluginLog.Prefixed(
@@ -128,22 +126,21 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             request.PaymentMethod = null;
             request.SaveCard = null;
             request.AllowSaveCard = null;
-            return await RequestNoMaterAsync(HttpMethod.Post, PayPlugDefaults.PaymentsEndpoint, apiKey, request);
+            return await _apiClient.CreatePaymentAsync(request, apiKey);
         }
-        catch (NopException ex) when (oney &&
-                                      ex.Message.Contains(" / 422 / ", StringComparison.OrdinalIgnoreCase))
+        catch (PayPlugException ex) when (oney && ex.Status == 422)
         {
             await _logger.ErrorAsync(
                 PluginLog.Prefixed(
                     $"PayPlug Oney rejected the current order amount/data. Falling back to card payment so checkout can continue. Original error: {ex.Message}"),
                 ex);
 
-            request.PaymentMethod = PayPlugDefaults.CardPaymentMethod;
-            return await RequestNoMaterAsync(HttpMethod.Post, PayPlugDefaults.PaymentsEndpoint, apiKey, request);
+            request.PaymentMethod = PayPlugMethodId.Card;
+            return await _apiClient.CreatePaymentAsync(request, apiKey);
         }
     }
 
-    private async Task ProcessPaymentAsync(Domain.Api.PayPlugPayment? payment, Order? order)
+    public async Task CheckPaymentAsync(Domain.Api.PayPlugPayment? payment, Order? order)
     {
         if (payment == null || order == null)
             return;
@@ -161,13 +158,13 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         var desiredStatus = PayPlugPaymentStatus.FromPayment(payment);
         var currentStatus = order.AuthorizationTransactionResult ?? "";
         var statusChanged = !string.Equals(currentStatus, desiredStatus, StringComparison.OrdinalIgnoreCase);
-        var paymentMethod = GetPaymentMethodName(payment);
+        var paymentMethod = BuildPaymentMethodTitle(payment);
 
-        if (_isDebugEnabled)
-            await LogDebugAsync($"PayPlug processing order #{order.Id}. Current Nop status={order.PaymentStatus}, PayPlug payment={payment.Id}, desired PayPlug status={desiredStatus}, current PayPlug status={currentStatus}, method={paymentMethod}");
+        if (_showDebugInfo)
+            await LogAsync($"PayPlug processing order #{order.Id}. Current Nop status={order.PaymentStatus}, PayPlug payment={payment.Id}, desired PayPlug status={desiredStatus}, current PayPlug status={currentStatus}, method={paymentMethod}");
 
         var updated = false;
-        if (IsPaymentId(payment.Id) && !string.Equals(order.AuthorizationTransactionId, payment.Id, StringComparison.OrdinalIgnoreCase))
+        if (IsTokenId(payment.Id) && !string.Equals(order.AuthorizationTransactionId, payment.Id, StringComparison.OrdinalIgnoreCase))
         {
             order.AuthorizationTransactionId = payment.Id;
             updated = true;
@@ -198,26 +195,27 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
                 note.AppendLine($"Failure: {payment.Failure.Code} - {payment.Failure.Message}");
 
             await SaveOrderNoteAsync(order, note.ToString(), false, false);
-            await SavePaymentTransactionLogAsync(payment, order);
-            await LogPaymentMethodAsync(paymentMethod, order);
+            await AppendPaymentStateNoteAsync(order, payment);
+            await SaveOrderUseCardNoteAsync(order, paymentMethod);
         }
 
-        await RecordSavedCardAsync(payment, order, settings);
+        await ProcessSuccessedPaymentAsync(payment, order, settings);
 
         switch (desiredStatus)
         {
             case PayPlugPaymentStatus.Paid:
-                await MarkOrderAsPaidAsync(payment, order, settings);
+                await MarkAsPaidAsync(payment, order);
+                await applyAsync(payment, order);
                 break;
             case PayPlugPaymentStatus.Authorized:
-                await MarkOrderAsAuthorizedAsync(payment, order, settings);
+                await MarkAsAuthorizedAsync(payment, order);
                 break;
             case PayPlugPaymentStatus.Expired:
-            case PayPlugPaymentStatus.Cancelled:
+            case PayPlugPaymentStatus.Canceled:
             case PayPlugPaymentStatus.Failed:
-                if (order.PaymentStatus == PaymentStatus.Authorized && _paymentService.CanVoidOffline(order))
+                if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order))
                 {
-                    await _paymentService.VoidOfflineAsync(order);
+                    await _orderProcessingService.VoidOfflineAsync(order);
                     await SaveOrderNoteAsync(order, $"PayPlug payment {payment.Id} became {desiredStatus}; the authorized order was voided.", false, false);
                 }
                 break;

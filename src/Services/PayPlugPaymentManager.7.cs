@@ -44,7 +44,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         IList<ShoppingCartItem> cart,
         long amountCents, Address? billingAddress, bool recurring)
     {
-        settings ??= _settings;
+        settings ??= _payPlugPaymentSettings;
 
         var enabled = GetEnabledMethods(settings);
 
@@ -54,14 +54,14 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         // Recurring payments use the standard method only.
         if (recurring)
         {
-            if (enabled.Contains(PayPlugMethodId.Standard))
-                available.Add(PayPlugMethodId.Standard);
+            if (enabled.Contains(PayPlugMethodId.Card))
+                available.Add(PayPlugMethodId.Card);
 
             return available;
         }
 
         // Saved card first, then the enabled methods in their configured order.
-        if (enabled.Contains(PayPlugMethodId.Standard) && settings.AllowSaveCard &&
+        if (enabled.Contains(PayPlugMethodId.Card) && settings.AllowSaveCard &&
             await GetSavedCardAsync(customer, store, settings) is not null)
             available.Add(PayPlugMethodId.SavedCard);
 
@@ -98,7 +98,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         // Trace the availability decision when debug logging is enabled — the
         // Oney eligibility checks are silent otherwise, which makes a method
         // simply not listed at checkout hard to diagnose.
-        if (_debugLoggingEnabled)
+        if (_showDebugInfo)
             await LogAsync($"Availability: amount={amountCents} recurring={recurring} available=[{string.Join(",", available)}] oneyFiltered=[{string.Join(",", oneyFiltered)}]");
 
         return available;
@@ -123,7 +123,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
                 var manufacturer = await _manufacturerService.GetManufacturerByIdAsync(productManufacturer.ManufacturerId);
 
                 if (manufacturer is not null && !string.IsNullOrWhiteSpace(manufacturer.Name))
-                    return ToPayPlugText(manufacturer.Name, 100);
+                    return TrimTo(manufacturer.Name, 100);
             }
         }
         catch
@@ -132,7 +132,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             // never break the payment page.
         }
 
-        return ToPayPlugText(string.IsNullOrWhiteSpace(store?.Name) ? "My Boutique" : store.Name, 100);
+        return TrimTo(string.IsNullOrWhiteSpace(store?.Name) ? "My Boutique" : store.Name, 100);
     }
 
     /// <summary>Resolves the PayPlug language code for a language or the working language.</summary>
@@ -152,14 +152,14 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
 
     #region Logging
 
-    /// <summary>Writes a debug-gated trace to the plugin logger.</summary>
+    /// <summary>Writes a debug-gated trace to the plugin log file.</summary>
     /// <param name="message">Message to log.</param>
     private async Task LogAsync(string message)
     {
-        if (!_debugLoggingEnabled || _logger == null)
+        if (!_showDebugInfo || _zendatraLogger == null)
             return;
 
-        await _logger.LogMessageAsync(message);
+        await _zendatraLogger.LogMessageAsync(message);
     }
 
     #endregion
@@ -201,15 +201,15 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
 
         var address = new PayPlugAddress
         {
-            FirstName = ToPayPlugText(billingAddress.FirstName, 100),
-            LastName = ToPayPlugText(billingAddress.LastName, 100),
+            FirstName = TrimTo(billingAddress.FirstName, 100),
+            LastName = TrimTo(billingAddress.LastName, 100),
             Email = email,
-            CompanyName = EmptyToNull(ToPayPlugText(billingAddress.Company, 100)),
-            Address1 = ToPayPlugText(billingAddress.Address1, 255),
-            Address2 = EmptyToNull(ToPayPlugText(billingAddress.Address2, 255)),
-            Postcode = EmptyToNull(ToPayPlugText(billingAddress.ZipPostalCode, 16)),
-            City = ToPayPlugText(billingAddress.City, 100),
-            State = stateProvince is null ? null : EmptyToNull(string.IsNullOrWhiteSpace(stateProvince.Abbreviation) ? stateProvince.Name : stateProvince.Abbreviation),
+            CompanyName = NormalizeOptional(TrimTo(billingAddress.Company, 100)),
+            Address1 = TrimTo(billingAddress.Address1, 255),
+            Address2 = NormalizeOptional(TrimTo(billingAddress.Address2, 255)),
+            Postcode = NormalizeOptional(TrimTo(billingAddress.ZipPostalCode, 16)),
+            City = TrimTo(billingAddress.City, 100),
+            State = stateProvince is null ? null : NormalizeOptional(string.IsNullOrWhiteSpace(stateProvince.Abbreviation) ? stateProvince.Name : stateProvince.Abbreviation),
             Country = countryCode,
             Language = language,
             DeliveryType = deliveryType

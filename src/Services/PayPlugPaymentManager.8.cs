@@ -34,7 +34,7 @@ public async Task<(PayPlugAddress? BillingAddress, PayPlugAddress? ShippingAddre
 Address billingAddress, string? email, string language, Address? shippingAddress,
 bool requiresShipping, bool pickupInStore)
 {
-var invoiceAddress = await BuildAddressAsync(billingAddress, email, language);
+var invoiceAddress = await BuildCustomerAddressAsync(billingAddress, email, language);
 PayPlugAddress? deliveryAddress = null;
 
 if (invoiceAddress != null)
@@ -60,7 +60,7 @@ deliveryAddress.DeliveryType = PayPlugDefaults.DeliveryType.BillingAddress;
 }
 else
 {
-deliveryAddress = await BuildAddressAsync(shippingAddress, email, language, PayPlugDefaults.DeliveryType.NewAddress);
+deliveryAddress = await BuildCustomerAddressAsync(shippingAddress, email, language, PayPlugDefaults.DeliveryType.NewAddress);
 
 if (deliveryAddress != null && string.IsNullOrWhiteSpace(deliveryAddress.MobilePhoneNumber))
 deliveryAddress.MobilePhoneNumber = invoiceAddress.MobilePhoneNumber;
@@ -84,7 +84,7 @@ order = await _orderService.GetOrderByIdAsync(order!.Id);
 
 if (_orderProcessingService.CanMarkOrderAsAuthorized(order!))
 {
-await ValidatePaymentStateAsync(payment, order!);
+await ControlMontantAsync(payment, order!);
 
 await _orderProcessingService.MarkAsAuthorizedAsync(order!);
 
@@ -106,7 +106,7 @@ order = await _orderService.GetOrderByIdAsync(order!.Id);
 
 if (_orderProcessingService.CanMarkOrderAsPaid(order!))
 {
-await ValidatePaymentStateAsync(payment, order!);
+await ControlMontantAsync(payment, order!);
 
 order!.CaptureTransactionId = payment.Id;
 order.CaptureTransactionResult = "Success";
@@ -115,7 +115,7 @@ await _orderService.UpdateOrderAsync(order!);
 await _orderProcessingService.MarkOrderAsPaidAsync(order!);
 }
 
-await AddOrderNoteAsync(payment, order);
+await AppendPaymentStateNoteAsync(order, payment);
 }
 
 public async Task SaveSavedCardAsync(Nop.Core.Domain.Customers.Customer? customer, PayPlugCard? card,
@@ -133,10 +133,10 @@ ExpYear = card.ExpYear,
 SavedOnUtc = DateTime.UtcNow,
 };
 
-await _genericAttributeService.SaveAttributeAsync(customer, GetSavedCardAttributeName(settings), JsonConvert.SerializeObject(savedCard), storeId);
+await _genericAttributeService.SaveAttributeAsync(customer, GetSavedCardAttributeKey(settings), JsonConvert.SerializeObject(savedCard), storeId);
 
-if (_debugMode)
-await Logger(@$"Updated saved card. " +
+if (_showDebugInfo)
+await LogAsync(@$"Updated saved card. " +
 @$"CardId: [{card.Id}], Card: [{savedCard.Display}], CustomerId: {customer.Id}, Store: {storeId}.");
 }
 

@@ -2,34 +2,26 @@ using MelveVo.Plugin.Payments.PayPlugPayment.Domain.Api;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Stores;
-using Nop.Core.Domain.Tax;
-using Nop.Core.Domain.Vendors;
 using Nop.Core.Http.Extensions;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Discounts;
 using Nop.Services.Helpers;
-using Nop.Services.Html;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Media;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
-using Nop.Services.Shipping;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using Nop.Services.Vendors;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -50,7 +42,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
         {
             var card = payment.Card;
 
-            if (card == null || !IsWalletPaymentMethod(card.Id))
+            if (card == null || !IsSavedCardId(card.Id))
                 return;
 
             //log usage of the payment method on a recurring order
@@ -74,11 +66,11 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
                 {
                     //get all metadata already attached to a card for this customer (to find out whether this card is already saved)
                     var metadata = await _genericAttributeService
-                        .GetAttributeAsync<string>(customer, GetCustomerAttributeKey(settings), order.StoreId);
+                        .GetAttributeAsync<string>(customer, GetSavedCardAttributeKey(settings), order.StoreId);
 
                     if (string.IsNullOrWhiteSpace(metadata) || !metadata.Contains(card.Id))
                     {
-                        await SavePaymentMethodAsync(customer, order.StoreId, settings, card);
+                        await SaveSavedCardAsync(customer, card, order.StoreId, settings);
 
                         await SaveOrderNoteAsync(order, $"Register the payment method {card.Id} - {card.Display}");
                     }
@@ -97,14 +89,14 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             var customValues = new CustomValues();
             customValues.FillByXml(order.CustomValuesXml, false);
 
-            string customname = await _localizationService.GetResourceAsync(PayPlugPaymentDefaults.UseCardNoteLocaleKey);
+            string customname = await _localizationService.GetResourceAsync(PayPlugDefaults.UseCardNoteLocaleKey);
 
             if (string.IsNullOrWhiteSpace(customname))
             {
                 customname = "Used payment card";
             }
 
-            if (!customValues.Any(p => p.Key == customname))
+            if (!customValues.Any(p => p.Name == customname))
             {
                 customValues[customname] = method;
                 var updatedOrder = await _orderService.GetOrderByIdAsync(order.Id);

@@ -377,7 +377,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         }
         else
         {
-            var eurCurrency = await GetEurCurrencyForConversionAsync();
+            var eurCurrency = await GetEurCurrencyOrThrowAsync();
             eurAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amountInPrimaryCurrency, eurCurrency);
             conversion = $"{eurCurrency.Rate}";
         }
@@ -401,7 +401,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         if (order != null && string.Equals(order.CustomerCurrencyCode, PayPlugDefaults.Currency, StringComparison.OrdinalIgnoreCase) && order.CurrencyRate > decimal.Zero)
             return Math.Round(eurAmount / order.CurrencyRate, 2, MidpointRounding.AwayFromZero);
 
-        var eurCurrency = await GetEurCurrencyForConversionAsync();
+        var eurCurrency = await GetEurCurrencyOrThrowAsync();
         return Math.Round(await _currencyService.ConvertToPrimaryStoreCurrencyAsync(eurAmount, eurCurrency), 2, MidpointRounding.AwayFromZero);
     }
 

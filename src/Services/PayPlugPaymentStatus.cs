@@ -13,7 +13,7 @@ public static class PayPlugPaymentStatus
     public const string Failed = "failed";
 
     public static string FromPayment(
-        PayPlugPayment payment)
+        Domain.Api.PayPlugPayment payment)
     {
         if (payment == null)
         {
@@ -28,12 +28,12 @@ public static class PayPlugPaymentStatus
         if (payment.Failure != null
             && !string.IsNullOrWhiteSpace(payment.Failure.Code))
         {
-            if (Is(payment.Failure.Code, PayPlugDefaults.Failure.Expired))
+            if (Is(payment.Failure.Code, PayPlugFailureCode.Timeout))
             {
                 return Expired;
             }
 
-            if (Is(payment.Failure.Code, PayPlugDefaults.Failure.Canceled))
+            if (Is(payment.Failure.Code, PayPlugFailureCode.Aborted))
             {
                 return Canceled;
             }
