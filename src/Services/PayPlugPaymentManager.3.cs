@@ -134,7 +134,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
 
             if (amount < PayPlugDefaults.MinRefundCents)
             {
-                result.AddError($"The minimum refund amount is {PayPlugMoney.Format((decimal)PayPlugDefaults.MinRefundCents)}");
+                result.AddError($"The minimum refund amount is {PayPlugMoney.Format((long?)PayPlugDefaults.MinRefundCents)}");
                 return result;
             }
 
