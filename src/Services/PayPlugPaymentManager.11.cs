@@ -213,7 +213,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             {
                 await SaveOrderNoteAsync(
                     order,
-                    $"Montant PayPlug {PayPlugMoney.Format(amount, null)} versus total NOP {PayPlugMoney.Format(convertedAmount)}. " +
+                    $"Montant PayPlug {PayPlugMoney.Format(amount, null)} versus total NOP {PayPlugMoney.Format((long?)convertedAmount)}. " +
                     $"Commande={order.Id}. Différence d'un centime détectée.",
                     true);
 
@@ -223,7 +223,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             var details = new StringBuilder();
 
             details.AppendLine(
-                $"Montant PayPlug {PayPlugMoney.Format(amount, paymentCurrency)} versus total NOP {PayPlugMoney.Format(convertedAmount)}. Commande={order.Id}.");
+                $"Montant PayPlug {PayPlugMoney.Format(amount, paymentCurrency)} versus total NOP {PayPlugMoney.Format((long?)convertedAmount)}. Commande={order.Id}.");
 
             if (!string.Equals(
                     order.CustomerCurrencyCode,

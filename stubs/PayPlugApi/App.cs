@@ -112,6 +112,7 @@ public static class App
                 SaveCard = Flag(body["save_card"]),
                 AllowSaveCard = Flag(body["allow_save_card"]),
                 Integration = Str(body["integration"]),
+                PaymentContext = body["payment_context"]?.DeepClone(),
             };
             store.Payments[id] = p;
             if (card != null)

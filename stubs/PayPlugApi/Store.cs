@@ -40,6 +40,7 @@ public class Payment
     public bool SaveCard { get; set; }
     public bool AllowSaveCard { get; set; }
     public string? Integration { get; set; }
+    public JsonNode? PaymentContext { get; set; }
 
     [JsonIgnore] public bool IsOpen => !IsPaid && Failure == null && Authorization?.AuthorizedAt == null;
 }
