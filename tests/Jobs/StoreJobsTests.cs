@@ -103,7 +103,8 @@ public class StoreJobsTests(StoreFixture fixture)
             s.SkipPaymentInfo, s.Force3ds, s.AllowSaveCard));
         Assert.Equal(("Order {AMOUNT} at the stand-in", "Tip two", 1.5m, true, true),
             (s.Description, s.RedirectionTip, s.AdditionalFee, s.AdditionalFeePercentage, s.showDebugInfo));
-        var page = await browser.GetPageAsync(Configure);
+        var link = Regex.Match(await browser.GetPageAsync("/admin/plugins"), "id=\"plugin-configure\" href=\"([^\"]+)\"").Groups[1].Value;
+        var page = await browser.GetPageAsync(link);
         Assert.Contains("value=\"sk_live_job2\"", page);
         Assert.Contains("value=\"Order {AMOUNT} at the stand-in\"", page);
         Assert.Contains("value=\"bancontact\" checked=\"checked\"", page);
