@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Services.Configuration;
+using Nop.Services.Customers;
 using Nop.Services.Localization;
 using PayPlugPayment.Tests.Support;
 using Xunit;
@@ -225,9 +226,18 @@ public class StoreJobsTests(StoreFixture fixture)
         await Shop.ConfigureAsync(browser, ("SelectedMethodIds", "card,bancontact,oney_x3_with_fees"));
         await Shop.RefillCartAsync(browser, (999, 1));
         Assert.Contains("Your shopping cart is empty.", await browser.GetPageAsync(PaymentInfo));
-        // The billing address warning is not shown: the host has no way to remove the customer's billing address.
 
         await Shop.RefillCartAsync(browser);
+        var billingId = await SetBillingAddressAsync(null);
+        try
+        {
+            Assert.Contains("Please enter a billing address.", await browser.GetPageAsync(PaymentInfo));
+        }
+        finally
+        {
+            await SetBillingAddressAsync(billingId);
+        }
+
         var page = await browser.GetPageAsync(PaymentInfo);
         Assert.Contains("Choose a payment method, then confirm to pay securely with PayPlug.", page);
         Assert.Contains("name=\"isPayplugPayment\" value=\"card\"", page);
@@ -237,6 +247,17 @@ public class StoreJobsTests(StoreFixture fixture)
         await Shop.RefillCartAsync(browser, (Shop.CupSet, 4));
         Assert.Contains("name=\"isPayplugPayment\" value=\"oney_x3_with_fees\"", await browser.GetPageAsync(PaymentInfo));
     }
+
+    /// <summary>Sets the customer's billing address id; returns the previous one.</summary>
+    private Task<int?> SetBillingAddressAsync(int? billingAddressId) => fixture.WithServicesAsync(async s =>
+    {
+        var customers = s.GetRequiredService<ICustomerService>();
+        var customer = await customers.GetDefaultCustomerAsync();
+        var previous = customer.BillingAddressId;
+        customer.BillingAddressId = billingAddressId;
+        await customers.UpdateCustomerAsync(customer);
+        return previous;
+    });
 
     [Fact]
     public async Task Job7_checkout_loads_the_browser_library_only_with_the_integrated_form()
