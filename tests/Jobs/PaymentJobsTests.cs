@@ -210,6 +210,24 @@ public class PaymentJobsTests(StoreFixture fixture)
     }
 
     [Fact]
+    public async Task Saved_card_unknown_at_PayPlug_falls_back_to_the_hosted_card_page()
+    {
+        using var browser = new Browser();
+        await Shop.ConfigureAsync(browser, ("AllowSaveCard", "true"));
+        await Shop.RefillCartAsync(browser);
+        var firstId = await PayAfterAsync(browser, saveCard: true);
+        var cardId = (string)(await PaymentAsync((await Shop.GetOrderAsync(fixture, firstId)).Order.AuthorizationTransactionId)).SelectToken("card.id");
+        Assert.Equal(HttpStatusCode.NoContent, (await SendAsync(HttpMethod.Delete, $"{StoreFixture.ApiUrl}/v1/cards/{cardId}")).Status);
+
+        await Shop.ConfigureAsync(browser, ("AllowSaveCard", "true"), ("CreateOrderModeId", "1"));
+        await Shop.RefillCartAsync(browser);
+        var (_, url, _) = await PlaceOrderAsync(browser, "saved_card");
+        await browser.PostAsync("/Plugins/PaymentPayPlugPayment/ForgetCard");
+
+        Assert.StartsWith($"{StoreFixture.ApiUrl}/pay/pay_", url);
+    }
+
+    [Fact]
     public async Task Recurring_order_charges_its_card_each_cycle_until_cancelled()
     {
         using var browser = new Browser();
