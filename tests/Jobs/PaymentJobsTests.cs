@@ -271,6 +271,13 @@ public class PaymentJobsTests(StoreFixture fixture)
         var cart = (JArray)oney.SelectToken("payment_context.cart");
         Assert.NotNull(cart);
         Assert.Equal(10000, cart.Sum(line => (long)line["total_amount"]));
+
+        await Shop.ConfigureAsync(browser, ("SelectedMethodIds", "card,oney_x3_with_fees"), ("CreateOrderModeId", "1"));
+        var (_, url, _) = await PlaceOrderAsync(browser, "oney_x3_with_fees");
+        var fromOrder = await PaymentAsync(Shop.PaymentIdOf(url));
+        Assert.Equal("oney_x3_with_fees", (string)fromOrder["payment_method"]);
+        Assert.Equal(10000, fromOrder.SelectToken("payment_context.cart").Sum(line => (long)line["total_amount"]));
+        Assert.Equal("Stand-in Ceramics", (string)fromOrder.SelectToken("payment_context.cart[0].brand"));
     }
 
     [Fact]
