@@ -82,21 +82,18 @@ public interface IWorkContext
 
     Task<Language> GetWorkingLanguageAsync();
 
-    Task SetWorkingLanguageAsync(Language language);
-
     Task<Currency> GetWorkingCurrencyAsync();
 }
 
 /// <summary>
 /// Work context kept in the session: the customer id saved by <see cref="SetCurrentCustomerAsync"/>, else the first
-/// registered customer (the one the host seeds), else the first customer; the working language saved in the session,
-/// else the first published language; the working currency is the primary store currency.
+/// registered customer (the one the host seeds), else the first customer; the working language is
+/// the first published language; the working currency is the primary store currency.
 /// </summary>
 public class WorkContext(IHttpContextAccessor httpContextAccessor, ICustomerService customerService, ILanguageService languageService,
     ICurrencyService currencyService, ISettingService settingService, IStoreContext storeContext) : IWorkContext
 {
     internal const string CustomerIdSessionKey = "Nop.CurrentCustomerId";
-    internal const string LanguageIdSessionKey = "Nop.WorkingLanguageId";
 
     private Customer _customer;
     private Language _language;
@@ -132,19 +129,8 @@ public class WorkContext(IHttpContextAccessor httpContextAccessor, ICustomerServ
         if (_language != null)
             return _language;
 
-        var session = Session;
-        var languageId = session != null ? await session.GetAsync<int>(LanguageIdSessionKey) : 0;
-        _language = languageId > 0 ? await languageService.GetLanguageByIdAsync(languageId) : null;
-        _language ??= (await languageService.GetAllLanguagesAsync()).FirstOrDefault();
+        _language = (await languageService.GetAllLanguagesAsync()).FirstOrDefault();
         return _language;
-    }
-
-    public async Task SetWorkingLanguageAsync(Language language)
-    {
-        _language = language;
-        var session = Session;
-        if (session != null)
-            await session.SetAsync(LanguageIdSessionKey, language?.Id ?? 0);
     }
 
     public async Task<Currency> GetWorkingCurrencyAsync()

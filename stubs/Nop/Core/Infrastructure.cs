@@ -47,8 +47,6 @@ public interface INopFileProvider
 
     bool FileExists(string filePath);
 
-    bool DirectoryExists(string path);
-
     void CreateDirectory(string path);
 
     void DeleteFile(string filePath);
@@ -71,8 +69,6 @@ public class NopFileProvider(string rootPath) : INopFileProvider
     public string Combine(params string[] paths) => Path.Combine(paths);
 
     public bool FileExists(string filePath) => File.Exists(filePath);
-
-    public bool DirectoryExists(string path) => Directory.Exists(path);
 
     public void CreateDirectory(string path) => Directory.CreateDirectory(path);
 

@@ -21,15 +21,11 @@ public class CountryService(Repository<Country> countryRepository) : ICountrySer
 public interface IStateProvinceService
 {
     Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId);
-
-    Task InsertStateProvinceAsync(StateProvince stateProvince);
 }
 
 public class StateProvinceService(Repository<StateProvince> stateProvinceRepository) : IStateProvinceService
 {
     public Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId) => stateProvinceRepository.GetByIdAsync(stateProvinceId);
-
-    public Task InsertStateProvinceAsync(StateProvince stateProvince) => stateProvinceRepository.InsertAsync(stateProvince);
 }
 
 /// <summary>Currencies; the primary store currency has rate 1 and each currency's rate converts from it.</summary>

@@ -37,13 +37,8 @@ public interface ILocalizationService
     /// else "" when <paramref name="returnEmptyIfNotFound"/>, else the key.</summary>
     Task<string> GetResourceAsync(string resourceKey, int languageId, bool logIfNotFound = true, string defaultValue = "", bool returnEmptyIfNotFound = false);
 
-    Task<LocaleStringResource> GetLocaleStringResourceByNameAsync(string resourceName, int languageId, bool logIfNotFound = true);
-
     /// <summary>Adds or updates the resources for one language, or for all languages when <paramref name="languageId"/> is null.</summary>
     Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
-
-    /// <summary>Adds or updates one resource for the languages of that culture, or for all languages when null.</summary>
-    Task AddOrUpdateLocaleResourceAsync(string resourceName, string resourceValue, string languageCulture = null);
 
     Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
 
@@ -100,7 +95,7 @@ public class LocalizationService(Repository<LocaleStringResource> resourceReposi
         return returnEmptyIfNotFound ? string.Empty : resourceKey;
     }
 
-    public async Task<LocaleStringResource> GetLocaleStringResourceByNameAsync(string resourceName, int languageId, bool logIfNotFound = true)
+    private async Task<LocaleStringResource> GetLocaleStringResourceByNameAsync(string resourceName, int languageId, bool logIfNotFound = true)
     {
         var resource = Find(resourceName, languageId);
         if (resource == null && logIfNotFound)
@@ -116,13 +111,6 @@ public class LocalizationService(Repository<LocaleStringResource> resourceReposi
         foreach (var id in languageIds)
             foreach (var (name, value) in resources)
                 await UpsertAsync(name, value, id);
-    }
-
-    public async Task AddOrUpdateLocaleResourceAsync(string resourceName, string resourceValue, string languageCulture = null)
-    {
-        foreach (var language in await languageService.GetAllLanguagesAsync(true))
-            if (languageCulture == null || string.Equals(language.LanguageCulture, languageCulture, StringComparison.OrdinalIgnoreCase))
-                await UpsertAsync(resourceName, resourceValue, language.Id);
     }
 
     public async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)

@@ -31,8 +31,6 @@ public interface IOrderProcessingService
     /// <summary>Keeps the payment request in the session (null removes it).</summary>
     Task SetProcessPaymentRequestAsync(ProcessPaymentRequest processPaymentRequest);
 
-    Task<ProcessPaymentRequest> GetProcessPaymentRequestAsync();
-
     Task<bool> ValidateMinOrderSubtotalAmountAsync(IList<ShoppingCartItem> cart);
 
     Task<bool> ValidateMinOrderTotalAmountAsync(IList<ShoppingCartItem> cart);
@@ -68,12 +66,6 @@ public interface IOrderProcessingService
 
     /// <summary>Voids an authorized payment through the payment method; returns the errors.</summary>
     Task<IList<string>> VoidAsync(Order order);
-
-    /// <summary>Charges the next cycle of a recurring order (ProcessRecurringPaymentAsync) and places its order; returns the errors.</summary>
-    Task<IList<string>> ProcessNextRecurringPaymentAsync(Order initialOrder);
-
-    /// <summary>Cancels a recurring order through the payment method; returns the errors.</summary>
-    Task<IList<string>> CancelRecurringPaymentAsync(Order initialOrder);
 }
 
 public class OrderProcessingService(IOrderService orderService, ICustomerService customerService, IShoppingCartService shoppingCartService,
@@ -239,9 +231,6 @@ public class OrderProcessingService(IOrderService orderService, ICustomerService
             await Session.SetAsync(PaymentRequestSessionKey, processPaymentRequest);
     }
 
-    public async Task<ProcessPaymentRequest> GetProcessPaymentRequestAsync()
-        => Session == null ? null : await Session.GetAsync<ProcessPaymentRequest>(PaymentRequestSessionKey);
-
     private async Task<OrderSettings> GetOrderSettingsAsync(IList<ShoppingCartItem> cart)
         => await settingService.LoadSettingAsync<OrderSettings>(cart.FirstOrDefault()?.StoreId ?? 0);
 
@@ -379,48 +368,5 @@ public class OrderProcessingService(IOrderService orderService, ICustomerService
 
         var result = await paymentMethod.VoidAsync(new VoidPaymentRequest { Order = order });
         return await ApplyAsync(order.Id, result.Errors, "void", "voided", o => o.PaymentStatus = result.NewPaymentStatus);
-    }
-
-    public async Task<IList<string>> ProcessNextRecurringPaymentAsync(Order initialOrder)
-    {
-        var paymentMethod = await paymentPluginManager.LoadPluginBySystemNameAsync(initialOrder.PaymentMethodSystemName);
-        if (paymentMethod == null || paymentMethod.RecurringPaymentType == RecurringPaymentType.NotSupported)
-            return ["Recurring payments are not supported by the payment method."];
-
-        var request = new ProcessPaymentRequest
-        {
-            StoreId = initialOrder.StoreId,
-            CustomerId = initialOrder.CustomerId,
-            PaymentMethodSystemName = initialOrder.PaymentMethodSystemName,
-            OrderGuid = Guid.NewGuid(),
-            OrderTotal = initialOrder.OrderTotal,
-            InitialOrder = initialOrder
-        };
-        var paymentResult = await paymentMethod.ProcessRecurringPaymentAsync(request);
-        if (!paymentResult.Success)
-        {
-            await AddNoteAsync(initialOrder, $"Recurring payment failed. Errors: {string.Join("; ", paymentResult.Errors)}");
-            return paymentResult.Errors;
-        }
-
-        var order = (Order)initialOrder.Copy();
-        order.OrderGuid = request.OrderGuid;
-        var items = await orderService.GetOrderItemsAsync(initialOrder.Id);
-        order = await InsertOrderAsync(order, paymentResult, items);
-        await AddNoteAsync(initialOrder, $"Next recurring cycle placed as order #{order.Id}");
-        return paymentResult.Errors;
-    }
-
-    public async Task<IList<string>> CancelRecurringPaymentAsync(Order initialOrder)
-    {
-        var paymentMethod = await paymentPluginManager.LoadPluginBySystemNameAsync(initialOrder.PaymentMethodSystemName);
-        if (paymentMethod == null)
-            return ["Payment method couldn't be loaded"];
-
-        var result = await paymentMethod.CancelRecurringPaymentAsync(new CancelRecurringPaymentRequest { Order = initialOrder });
-        await AddNoteAsync(initialOrder, result.Success
-            ? "Recurring payment has been cancelled"
-            : $"Unable to cancel recurring payment. Errors: {string.Join("; ", result.Errors)}");
-        return result.Errors;
     }
 }

@@ -64,8 +64,6 @@ public interface IShoppingCartService
     /// <summary>Adds the product to the cart (or raises the quantity of its line); returns warnings, none here.</summary>
     Task<IList<string>> AddToCartAsync(Customer customer, Product product, ShoppingCartType shoppingCartType, int storeId, int quantity = 1);
 
-    Task DeleteShoppingCartItemAsync(ShoppingCartItem shoppingCartItem);
-
     Task ClearShoppingCartAsync(Customer customer, int storeId);
 
     /// <summary>Whether a product of the cart is shipped.</summary>
@@ -103,7 +101,6 @@ public class ShoppingCartService(Repository<ShoppingCartItem> cartRepository, IP
         return new List<string>();
     }
 
-    public Task DeleteShoppingCartItemAsync(ShoppingCartItem shoppingCartItem) => cartRepository.DeleteAsync(shoppingCartItem);
 
     public async Task ClearShoppingCartAsync(Customer customer, int storeId)
     {
