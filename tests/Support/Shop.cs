@@ -20,6 +20,9 @@ public static class Shop
     /// </summary>
     public static async Task<string> ConfigureAsync(Browser browser, params (string Name, string Value)[] overrides)
     {
+        // PayPlug's notifications of earlier steps reach the webhook about 500 ms after their event, and a notification
+        // of a payment made with a card records that card on the customer: let them land before a test sets up its store
+        await Task.Delay(1000);
         var fields = new Dictionary<string, string>
         {
             ["UseSandbox"] = "true", ["TestApiKey"] = "sk_test_fixture", ["LiveApiKey"] = "",
