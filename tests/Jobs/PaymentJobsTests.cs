@@ -1,10 +1,7 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.RegularExpressions;
 using MelveVo.Plugin.Payments.PayPlugPayment;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -22,7 +19,6 @@ public class PaymentJobsTests(StoreFixture fixture)
 {
     private const string Visa = "4242424242424242", Declined = "4000000000000002", DeclinedLater = "4000000000000341";
     private const string Refused = "The payment was refused: the card was declined.";
-    private static readonly HttpClient Http = new();
 
     [Fact]
     public async Task Refused_payment_shows_the_reason_and_a_retry_link_to_a_new_hosted_page()
@@ -61,8 +57,8 @@ public class PaymentJobsTests(StoreFixture fixture)
             (await Shop.WaitForOrderAsync(fixture, authorizedId, o => o.PaymentStatus == PaymentStatus.Authorized)).PaymentStatus);
 
         var paymentId = Shop.PaymentIdOf(authorizedUrl);
-        await SendAsync(HttpMethod.Patch, $"{StoreFixture.ApiUrl}/v1/payments/{paymentId}", new { aborted = true });
-        await SendAsync(HttpMethod.Post, $"{StoreFixture.HostUrl}/Plugins/PaymentPayPlugPayment/Webhook",
+        await Shop.PayPlugAsync(HttpMethod.Patch, $"{StoreFixture.ApiUrl}/v1/payments/{paymentId}", new { aborted = true });
+        await Shop.PayPlugAsync(HttpMethod.Post, $"{StoreFixture.HostUrl}/Plugins/PaymentPayPlugPayment/Webhook",
             new { id = paymentId, @object = "payment", is_live = false });
         Assert.Equal(PaymentStatus.Voided,
             (await Shop.WaitForOrderAsync(fixture, authorizedId, o => o.PaymentStatus == PaymentStatus.Voided)).PaymentStatus);
@@ -78,7 +74,7 @@ public class PaymentJobsTests(StoreFixture fixture)
         await browser.PostAsync(payUrl, ("action", "pay"), ("card_number", Visa));
 
         var paymentId = Shop.PaymentIdOf(payUrl);
-        var guid = Guid.Parse((string)(await PaymentAsync(paymentId)).SelectToken("metadata." + PayPlugDefaults.MetadataOrderGuid));
+        var guid = Guid.Parse((string)(await Shop.PaymentAtPayPlugAsync(paymentId)).SelectToken("metadata." + PayPlugDefaults.MetadataOrderGuid));
         Order order = null;
         await WaitUntilAsync(async () => (order = await fixture.WithServicesAsync(s =>
             s.GetRequiredService<IOrderService>().GetOrderByGuidAsync(guid)))?.PaymentStatus == PaymentStatus.Paid);
@@ -95,10 +91,10 @@ public class PaymentJobsTests(StoreFixture fixture)
         var orderId = await PayAfterAsync(browser);
         var refunds = $"{StoreFixture.ApiUrl}/v1/payments/{(await Shop.GetOrderAsync(fixture, orderId)).Order.AuthorizationTransactionId}/refunds";
 
-        await SendAsync(HttpMethod.Post, refunds, new { amount = 1000 });
+        await Shop.PayPlugAsync(HttpMethod.Post, refunds, new { amount = 1000 });
         var order = await Shop.WaitForOrderAsync(fixture, orderId, o => o.PaymentStatus == PaymentStatus.PartiallyRefunded);
         Assert.Equal((PaymentStatus.PartiallyRefunded, 10m), (order.PaymentStatus, order.RefundedAmount));
-        await SendAsync(HttpMethod.Post, refunds, new { });
+        await Shop.PayPlugAsync(HttpMethod.Post, refunds, new { });
         order = await Shop.WaitForOrderAsync(fixture, orderId, o => o.PaymentStatus == PaymentStatus.Refunded);
         Assert.Equal((PaymentStatus.Refunded, 50m), (order.PaymentStatus, order.RefundedAmount));
 
@@ -124,7 +120,7 @@ public class PaymentJobsTests(StoreFixture fixture)
 
         var order = (await Shop.GetOrderAsync(fixture, orderId)).Order;
         Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
-        Assert.True((bool)(await PaymentAsync(order.AuthorizationTransactionId))["is_paid"]);
+        Assert.True((bool)(await Shop.PaymentAtPayPlugAsync(order.AuthorizationTransactionId))["is_paid"]);
     }
 
     [Fact]
@@ -137,7 +133,7 @@ public class PaymentJobsTests(StoreFixture fixture)
         await browser.PostPageAsync($"/admin/order/{fullId}/refund");
         var full = (await Shop.GetOrderAsync(fixture, fullId)).Order;
         Assert.Equal((PaymentStatus.Refunded, 50m), (full.PaymentStatus, full.RefundedAmount));
-        Assert.Equal(5000, (long)(await PaymentAsync(full.AuthorizationTransactionId))["amount_refunded"]);
+        Assert.Equal(5000, (long)(await Shop.PaymentAtPayPlugAsync(full.AuthorizationTransactionId))["amount_refunded"]);
 
         await Shop.RefillCartAsync(browser);
         var partId = await PayAfterAsync(browser);
@@ -146,7 +142,7 @@ public class PaymentJobsTests(StoreFixture fixture)
         Assert.Contains("The minimum refund amount is 0.10 EUR", page);
         var part = (await Shop.GetOrderAsync(fixture, partId)).Order;
         Assert.Equal((PaymentStatus.PartiallyRefunded, 10m), (part.PaymentStatus, part.RefundedAmount));
-        Assert.Equal(1000, (long)(await PaymentAsync(part.AuthorizationTransactionId))["amount_refunded"]);
+        Assert.Equal(1000, (long)(await Shop.PaymentAtPayPlugAsync(part.AuthorizationTransactionId))["amount_refunded"]);
     }
 
     [Fact]
@@ -161,7 +157,7 @@ public class PaymentJobsTests(StoreFixture fixture)
 
         var order = (await Shop.GetOrderAsync(fixture, orderId)).Order;
         Assert.Equal(PaymentStatus.Voided, order.PaymentStatus);
-        Assert.Equal("aborted", (string)(await PaymentAsync(order.AuthorizationTransactionId)).SelectToken("failure.code"));
+        Assert.Equal("aborted", (string)(await Shop.PaymentAtPayPlugAsync(order.AuthorizationTransactionId)).SelectToken("failure.code"));
     }
 
     [Fact]
@@ -171,7 +167,7 @@ public class PaymentJobsTests(StoreFixture fixture)
         await Shop.ConfigureAsync(browser, ("AllowSaveCard", "true"));
         await Shop.RefillCartAsync(browser);
         var firstId = await PayAfterAsync(browser, saveCard: true);
-        var cardId = (string)(await PaymentAsync((await Shop.GetOrderAsync(fixture, firstId)).Order.AuthorizationTransactionId)).SelectToken("card.id");
+        var cardId = (string)(await Shop.PaymentAtPayPlugAsync((await Shop.GetOrderAsync(fixture, firstId)).Order.AuthorizationTransactionId)).SelectToken("card.id");
         Assert.StartsWith("card_", cardId);
         Assert.Contains(cardId, await SavedCardAsync());
         await Shop.RefillCartAsync(browser);
@@ -182,11 +178,11 @@ public class PaymentJobsTests(StoreFixture fixture)
         Assert.EndsWith($"/checkout/completed/{orderId}", url); // no hosted page
         var order = (await Shop.GetOrderAsync(fixture, orderId)).Order;
         Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
-        Assert.Equal(cardId, (string)(await PaymentAsync(order.AuthorizationTransactionId)).SelectToken("card.id"));
+        Assert.Equal(cardId, (string)(await Shop.PaymentAtPayPlugAsync(order.AuthorizationTransactionId)).SelectToken("card.id"));
 
         await browser.PostAsync("/Plugins/PaymentPayPlugPayment/ForgetCard");
         Assert.Null(await SavedCardAsync());
-        Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(HttpMethod.Delete, $"{StoreFixture.ApiUrl}/v1/cards/{cardId}")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await Shop.PayPlugAsync(HttpMethod.Delete, $"{StoreFixture.ApiUrl}/v1/cards/{cardId}")).Status);
     }
 
     [Fact]
@@ -216,8 +212,8 @@ public class PaymentJobsTests(StoreFixture fixture)
         await Shop.ConfigureAsync(browser, ("AllowSaveCard", "true"));
         await Shop.RefillCartAsync(browser);
         var firstId = await PayAfterAsync(browser, saveCard: true);
-        var cardId = (string)(await PaymentAsync((await Shop.GetOrderAsync(fixture, firstId)).Order.AuthorizationTransactionId)).SelectToken("card.id");
-        Assert.Equal(HttpStatusCode.NoContent, (await SendAsync(HttpMethod.Delete, $"{StoreFixture.ApiUrl}/v1/cards/{cardId}")).Status);
+        var cardId = (string)(await Shop.PaymentAtPayPlugAsync((await Shop.GetOrderAsync(fixture, firstId)).Order.AuthorizationTransactionId)).SelectToken("card.id");
+        Assert.Equal(HttpStatusCode.NoContent, (await Shop.PayPlugAsync(HttpMethod.Delete, $"{StoreFixture.ApiUrl}/v1/cards/{cardId}")).Status);
 
         await Shop.ConfigureAsync(browser, ("AllowSaveCard", "true"), ("CreateOrderModeId", "1"));
         await Shop.RefillCartAsync(browser);
@@ -235,17 +231,17 @@ public class PaymentJobsTests(StoreFixture fixture)
         await Shop.RefillCartAsync(browser, (Shop.Subscription, 1));
         var orderId = await PayAfterAsync(browser);
         var order = (await Shop.GetOrderAsync(fixture, orderId)).Order;
-        var cardId = (string)(await PaymentAsync(order.AuthorizationTransactionId)).SelectToken("card.id");
+        var cardId = (string)(await Shop.PaymentAtPayPlugAsync(order.AuthorizationTransactionId)).SelectToken("card.id");
         Assert.StartsWith("card_", order.SubscriptionTransactionId);
         Assert.Equal(cardId, order.SubscriptionTransactionId);
 
         var page = await browser.PostPageAsync($"/admin/order/{orderId}/recurring");
-        var cycle = await PaymentAsync(Regex.Match(page, @"authorization transaction (pay_\w+)").Groups[1].Value);
+        var cycle = await Shop.PaymentAtPayPlugAsync(Regex.Match(page, @"authorization transaction (pay_\w+)").Groups[1].Value);
         Assert.True((bool)cycle["is_paid"]);
         Assert.Equal(cardId, (string)cycle.SelectToken("card.id"));
 
         await browser.PostPageAsync($"/admin/order/{orderId}/cancelrecurring");
-        Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(HttpMethod.Delete, $"{StoreFixture.ApiUrl}/v1/cards/{cardId}")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await Shop.PayPlugAsync(HttpMethod.Delete, $"{StoreFixture.ApiUrl}/v1/cards/{cardId}")).Status);
     }
 
     [Fact]
@@ -274,7 +270,7 @@ public class PaymentJobsTests(StoreFixture fixture)
 
         await Shop.ConfigureAsync(browser, ("SelectedMethodIds", "card,oney_x3_with_fees"), ("CreateOrderModeId", "1"));
         var (_, url, _) = await PlaceOrderAsync(browser, "oney_x3_with_fees");
-        var fromOrder = await PaymentAsync(Shop.PaymentIdOf(url));
+        var fromOrder = await Shop.PaymentAtPayPlugAsync(Shop.PaymentIdOf(url));
         Assert.Equal("oney_x3_with_fees", (string)fromOrder["payment_method"]);
         Assert.Equal(10000, fromOrder.SelectToken("payment_context.cart").Sum(line => (long)line["total_amount"]));
         Assert.Equal("Stand-in Ceramics", (string)fromOrder.SelectToken("payment_context.cart[0].brand"));
@@ -345,22 +341,7 @@ public class PaymentJobsTests(StoreFixture fixture)
     {
         var start = await Shop.StartPaymentAsync(browser, method);
         Assert.True(start["redirectUrl"] != null, start.ToString());
-        return await PaymentAsync(Shop.PaymentIdOf((string)start["redirectUrl"]));
-    }
-
-    private static async Task<JObject> PaymentAsync(string paymentId)
-        => (await SendAsync(HttpMethod.Get, $"{StoreFixture.ApiUrl}/v1/payments/{paymentId}")).Body;
-
-    /// <summary>Sends JSON with the test key, as PayPlug's merchant or notifications do.</summary>
-    private static async Task<(HttpStatusCode Status, JObject Body)> SendAsync(HttpMethod method, string url, object body = null)
-    {
-        using var request = new HttpRequestMessage(method, url);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "sk_test_fixture");
-        if (body != null)
-            request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-        using var response = await Http.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        return (response.StatusCode, text.StartsWith('{') ? JObject.Parse(text) : null);
+        return await Shop.PaymentAtPayPlugAsync(Shop.PaymentIdOf((string)start["redirectUrl"]));
     }
 
     private Task<string> SavedCardAsync() => fixture.WithServicesAsync(async s =>

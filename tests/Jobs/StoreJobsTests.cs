@@ -23,8 +23,7 @@ public class StoreJobsTests(StoreFixture fixture)
     private const string Configure = "/Admin/PayPlugPaymentSettings/Configure", PaymentInfo = "/checkout/paymentinfo",
         StartPayment = "/Plugins/PaymentPayPlugPayment/StartPayment", Refused = "Licence refused by the licence server stand-in.";
 
-    private Task<PayPlugPaymentSettings> SettingsAsync(int storeId = 0) =>
-        fixture.WithServicesAsync(s => s.GetRequiredService<ISettingService>().LoadSettingAsync<PayPlugPaymentSettings>(storeId));
+    private Task<PayPlugPaymentSettings> SettingsAsync(int storeId = 0) => Shop.SettingsAsync(fixture, storeId);
 
     private Task<T> SettingAsync<T>(string key, int storeId = 0) =>
         fixture.WithServicesAsync(s => s.GetRequiredService<ISettingService>().GetSettingByKeyAsync<T>(key, default, storeId));
@@ -32,20 +31,10 @@ public class StoreJobsTests(StoreFixture fixture)
     private Task<string> ResourceAsync(string key) =>
         fixture.WithServicesAsync(s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(key, 0, false, "", true));
 
-    private Task WithServicesAsync(Func<IServiceProvider, Task> action) => fixture.WithServicesAsync(async s => { await action(s); return 0; });
-
     private Task SetSettingAsync(string key, string value) =>
-        WithServicesAsync(s => s.GetRequiredService<ISettingService>().SetSettingAsync(key, value));
+        fixture.WithServicesAsync(s => s.GetRequiredService<ISettingService>().SetSettingAsync(key, value));
 
     private Task<(Order Order, IList<OrderNote> Notes)> OrderAsync(int orderId) => Shop.GetOrderAsync(fixture, orderId);
-
-    /// <summary>The payment as the PayPlug stand-in keeps it.</summary>
-    private static async Task<JObject> PaymentAtPayPlugAsync(string paymentId)
-    {
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", "sk_test_fixture");
-        return JObject.Parse(await http.GetStringAsync($"{StoreFixture.ApiUrl}/v1/payments/{paymentId}"));
-    }
 
     /// <summary>The order of the checkout completed page the browser reached is paid by that PayPlug payment.</summary>
     private async Task AssertCompletedAndPaidAsync(Browser browser, string paymentId)
@@ -62,7 +51,7 @@ public class StoreJobsTests(StoreFixture fixture)
     public async Task Job1_install_update_and_uninstall_manage_settings_resources_and_activation()
     {
         using var browser = new Browser();
-        await WithServicesAsync(s => s.GetRequiredService<ILocalizationService>().DeleteLocaleResourcesAsync("EmptyCart"));
+        await fixture.WithServicesAsync(s => s.GetRequiredService<ILocalizationService>().DeleteLocaleResourcesAsync("EmptyCart"));
         await browser.PostPageAsync("/admin/plugins/update");
         Assert.Equal("Your shopping cart is empty.", await ResourceAsync("EmptyCart"));
 
@@ -351,7 +340,7 @@ public class StoreJobsTests(StoreFixture fixture)
         var home = await Shop.AnswerHostedPageAsync(browser, hosted, "cancel");
         Assert.Equal("/", browser.LastUrl.AbsolutePath);
         Assert.Matches(@"notification-warning"">\s*The payment was cancelled.", home);
-        Assert.Equal("aborted", (string)(await PaymentAtPayPlugAsync(Shop.PaymentIdOf(hosted))).SelectToken("failure.code"));
+        Assert.Equal("aborted", (string)(await Shop.PaymentAtPayPlugAsync(Shop.PaymentIdOf(hosted))).SelectToken("failure.code"));
 
         await Shop.ConfigureAsync(browser, ("CreateOrderModeId", "1"));
         await Shop.RefillCartAsync(browser);

@@ -26,7 +26,7 @@ public class ManagerRulesTests(StoreFixture fixture)
     [Fact]
     public async Task Cart_context_scales_lines_down_to_the_amount_and_adds_one_remainder_line()
     {
-        await InScopeAsync(async services =>
+        await fixture.WithServicesAsync(async services =>
         {
             var (manager, customer, store) = await ShopperAsync(services);
             var settings = await manager.LoadSettingsAsync(store.Id);
@@ -48,7 +48,7 @@ public class ManagerRulesTests(StoreFixture fixture)
     [Fact]
     public async Task Oney_is_offered_within_its_amounts_to_a_mobile_phone_a_small_cart_and_an_email()
     {
-        await InScopeAsync(async services =>
+        await fixture.WithServicesAsync(async services =>
         {
             var (manager, customer, store) = await ShopperAsync(services);
             var customers = services.GetRequiredService<ICustomerService>();
@@ -83,7 +83,7 @@ public class ManagerRulesTests(StoreFixture fixture)
         var eurOrder = new Order { CustomerCurrencyCode = "EUR", CurrencyRate = 0.8m };
         var usdOrder = new Order { CustomerCurrencyCode = "USD", CurrencyRate = 1.1m };
 
-        await InScopeAsync(async services =>
+        await fixture.WithServicesAsync(async services =>
         {
             var manager = Manager(services);
             Assert.Equal(1235, await manager.ToEurCentsAsync(12.345m));
@@ -94,7 +94,7 @@ public class ManagerRulesTests(StoreFixture fixture)
         try
         {
             await SwitchCurrencyAsync("USD", 0.9m);
-            await InScopeAsync(async services =>
+            await fixture.WithServicesAsync(async services =>
             {
                 var manager = Manager(services);
                 Assert.Equal(800, await manager.ToEurCentsAsync(10m, eurOrder));
@@ -113,7 +113,7 @@ public class ManagerRulesTests(StoreFixture fixture)
     [Fact]
     public async Task Amount_control_refuses_a_mismatch_and_only_notes_a_one_cent_difference()
     {
-        await InScopeAsync(async services =>
+        await fixture.WithServicesAsync(async services =>
         {
             var (manager, customer, store) = await ShopperAsync(services);
             var orders = services.GetRequiredService<IOrderService>();
@@ -143,7 +143,7 @@ public class ManagerRulesTests(StoreFixture fixture)
     [Fact]
     public async Task Api_client_turns_payplug_error_bodies_into_exceptions()
     {
-        await InScopeAsync(async services =>
+        await fixture.WithServicesAsync(async services =>
         {
             var client = services.GetRequiredService<IPayPlugApiClient>();
 
@@ -176,14 +176,14 @@ public class ManagerRulesTests(StoreFixture fixture)
         {
             await Shop.ConfigureAsync(browser, ("OneyExpectedDeliveryDays", "75"), ("Description", "<b>" + new string('x', 90)),
                 ("PaymentFlowId", "2"), ("CreateOrderModeId", "1"));
-            var saved = await SavedSettingsAsync();
+            var saved = await Shop.SettingsAsync(fixture);
             Assert.Equal(60, saved.OneyExpectedDeliveryDays);
             Assert.Equal("b " + new string('x', 78), saved.Description);
             Assert.Equal(PaymentFlow.HostedCheckout, saved.PaymentFlow);
             Assert.Equal(CreateOrderMode.AfterPayment, saved.CreateOrderMode);
 
             await Shop.ConfigureAsync(browser, ("OneyExpectedDeliveryDays", "-5"), ("CreateOrderModeId", "1"));
-            saved = await SavedSettingsAsync();
+            saved = await Shop.SettingsAsync(fixture);
             Assert.Equal(0, saved.OneyExpectedDeliveryDays);
             Assert.Equal(CreateOrderMode.BeforePayment, saved.CreateOrderMode);
         }
@@ -192,9 +192,6 @@ public class ManagerRulesTests(StoreFixture fixture)
             await Shop.ConfigureAsync(browser);
         }
     }
-
-    private Task InScopeAsync(Func<IServiceProvider, Task> action) =>
-        fixture.WithServicesAsync(async services => { await action(services); return true; });
 
     private static PayPlugPaymentManager Manager(IServiceProvider services) =>
         (PayPlugPaymentManager)services.GetRequiredService<IPayPlugPaymentManager>();
@@ -207,11 +204,8 @@ public class ManagerRulesTests(StoreFixture fixture)
     private static IList<ShoppingCartItem> Cart(params (int ProductId, int Quantity)[] lines) =>
         lines.Select(l => new ShoppingCartItem { ProductId = l.ProductId, Quantity = l.Quantity, ShoppingCartType = ShoppingCartType.ShoppingCart }).ToList();
 
-    private Task<PayPlugPaymentSettings> SavedSettingsAsync() =>
-        fixture.WithServicesAsync(services => services.GetRequiredService<ISettingService>().LoadSettingAsync<PayPlugPaymentSettings>());
-
     /// <summary>Makes <paramref name="primaryCode"/> the primary store currency and sets the EUR rate (the seed: EUR, 1).</summary>
-    private Task SwitchCurrencyAsync(string primaryCode, decimal eurRate) => InScopeAsync(async services =>
+    private Task SwitchCurrencyAsync(string primaryCode, decimal eurRate) => fixture.WithServicesAsync(async services =>
     {
         var currencyService = services.GetRequiredService<ICurrencyService>();
         var settingService = services.GetRequiredService<ISettingService>();

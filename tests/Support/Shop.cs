@@ -1,7 +1,13 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Text.RegularExpressions;
+using MelveVo.Plugin.Payments.PayPlugPayment;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Orders;
+using Nop.Services.Configuration;
 using Nop.Services.Orders;
 
 namespace PayPlugPayment.Tests.Support;
@@ -13,6 +19,8 @@ namespace PayPlugPayment.Tests.Support;
 public static class Shop
 {
     public const int CupSet = 1, Subscription = 2, Guide = 3;
+
+    private static readonly HttpClient PayPlugClient = new();
 
     /// <summary>
     /// Saves the plugin's configuration page: a test key, AuthorizeAndCapture, AfterPayment, direct checkout, the card
@@ -92,4 +100,24 @@ public static class Shop
 
         return order;
     }
+
+    /// <summary>Sends JSON to the PayPlug stand-in with the test key, as the merchant does from PayPlug's side.</summary>
+    public static async Task<(HttpStatusCode Status, JObject Body)> PayPlugAsync(HttpMethod method, string url, object body = null)
+    {
+        using var request = new HttpRequestMessage(method, url);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "sk_test_fixture");
+        if (body != null)
+            request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+        using var response = await PayPlugClient.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.StartsWith('{') ? JObject.Parse(text) : null);
+    }
+
+    /// <summary>The payment as the PayPlug stand-in keeps it.</summary>
+    public static async Task<JObject> PaymentAtPayPlugAsync(string paymentId)
+        => (await PayPlugAsync(HttpMethod.Get, $"{StoreFixture.ApiUrl}/v1/payments/{paymentId}")).Body;
+
+    /// <summary>The plugin's settings stored for a store.</summary>
+    public static Task<PayPlugPaymentSettings> SettingsAsync(StoreFixture fixture, int storeId = 0) =>
+        fixture.WithServicesAsync(s => s.GetRequiredService<ISettingService>().LoadSettingAsync<PayPlugPaymentSettings>(storeId));
 }

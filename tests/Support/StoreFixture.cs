@@ -63,6 +63,8 @@ public sealed class StoreFixture : IAsyncLifetime
         using var scope = Services.CreateScope();
         return await action(scope.ServiceProvider);
     }
+
+    public Task WithServicesAsync(Func<IServiceProvider, Task> action) => WithServicesAsync(async s => { await action(s); return 0; });
 }
 
 [CollectionDefinition(Name)]
