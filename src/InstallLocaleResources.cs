@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Payments.PayPlugPayment.Services;
+using Nop.Core;
 using Nop.Core.Infrastructure;
 using Nop.Services.Localization;
 
@@ -144,10 +145,11 @@ public static class InstallLocaleResources
     public static async Task UpdateAsync()
     {
         var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
+        var languageId = (await EngineContext.Current.Resolve<IWorkContext>().GetWorkingLanguageAsync()).Id;
         var missing = new Dictionary<string, string>();
         foreach (var (key, value) in GetResources())
         {
-            if (string.IsNullOrEmpty(await localizationService.GetResourceAsync(key, 0, false, string.Empty, true)))
+            if (string.IsNullOrEmpty(await localizationService.GetResourceAsync(key, languageId, false, string.Empty, true)))
                 missing[key] = value;
         }
 

@@ -38,6 +38,7 @@ public class PayPlugPaymentSettingsController : BaseAdminController
     private readonly INotificationService _notificationService;
     private readonly IStoreService _storeService;
     private readonly IStoreContext _storeContext;
+    private readonly IWorkContext _workContext;
     private readonly IWebHelper _webHelper;
     private readonly ILogger _logger;
     private bool _showDebugInfo;
@@ -46,7 +47,7 @@ public class PayPlugPaymentSettingsController : BaseAdminController
 
     public PayPlugPaymentSettingsController(IPayPlugPaymentManager payPlugPaymentManager, ISettingService settingService,
         IStaticCacheManager staticCacheManager, ILanguageService languageService, ILocalizationService localizationService,
-        INotificationService notificationService, IStoreService storeService, IStoreContext storeContext, IWebHelper webHelper,
+        INotificationService notificationService, IStoreService storeService, IStoreContext storeContext, IWorkContext workContext, IWebHelper webHelper,
         ILogger logger, PayPlugPaymentSettings payPlugPaymentSettings, TestDataPlugin nopCommerceData, ZENDATRALogger zendatraLogger)
     {
         _payPlugPaymentManager = payPlugPaymentManager;
@@ -57,6 +58,7 @@ public class PayPlugPaymentSettingsController : BaseAdminController
         _notificationService = notificationService;
         _storeService = storeService;
         _storeContext = storeContext;
+        _workContext = workContext;
         _webHelper = webHelper;
         _logger = logger;
         _nopCommerceData = nopCommerceData;
@@ -86,7 +88,7 @@ public class PayPlugPaymentSettingsController : BaseAdminController
             var hintKey = PayPlugMethodId.HintResourceKey(method);
 
             var name  = await _localizationService.GetResourceAsync(nameKey);
-            var hint  = await _localizationService.GetResourceAsync(hintKey, 0, false, "", true);
+            var hint  = await _localizationService.GetResourceAsync(hintKey, (await _workContext.GetWorkingLanguageAsync()).Id, false, "", true);
 
             model.AvailableMethods.Add(new ConfigurationModel.PayPlugMethodListModel
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -12,10 +13,16 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Helpers;
 public static class PayPlugOrderLock
 {
     private static readonly ConcurrentDictionary<Guid, SemaphoreSlim> _locks = new();
+    private static readonly Dictionary<Guid, int> _users = new();
 
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
-        var semaphore = _locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+        SemaphoreSlim semaphore;
+        lock (_users)
+        {
+            semaphore = _locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+            _users[orderGuid] = _users.GetValueOrDefault(orderGuid) + 1;
+        }
         var acquired = await semaphore.WaitAsync(timeoutMs);
         return new LockReleaser(orderGuid, semaphore, acquired);
     }
@@ -41,12 +48,16 @@ public static class PayPlugOrderLock
             if (_acquired)
                 _semaphore.Release();
 
-            // Nettoyage paresseux : retire le sémaphore au plus tôt pour
-            // éviter une fuite mémoire si des commandes non finalisées
-            // restent en pending durablement.
-            if (_semaphore.CurrentCount == 1)
+            // Nettoyage paresseux : retire le sémaphore dès que plus aucune
+            // requête ne le tient ni ne l'attend, pour éviter une fuite mémoire
+            // si des commandes non finalisées restent en pending durablement.
+            lock (_users)
             {
-                _locks.TryRemove(_orderGuid, out _);
+                if (--_users[_orderGuid] == 0)
+                {
+                    _users.Remove(_orderGuid);
+                    _locks.TryRemove(_orderGuid, out _);
+                }
             }
         }
     }

@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             var apiKey = GetApiKey(settings);
             // 2- Recuperation carte
             var customer = await _customerService.GetCustomerByIdAsync(initialOrder.CustomerId);
-            var store = await _storeContext.GetCurrentStoreAsync();
+            var store = await _storeService.GetStoreByIdAsync(initialOrder.StoreId);
             var cardId = IsSavedCardId(initialOrder.SubscriptionTransactionId) ? initialOrder.SubscriptionTransactionId : null;
             if (cardId is null && !string.IsNullOrWhiteSpace(initialOrder.AuthorizationTransactionId))
             {

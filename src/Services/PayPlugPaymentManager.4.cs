@@ -64,7 +64,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
 
                 //only forget the customer's saved card when it is the one just deleted
                 var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-                var store = await _storeContext.GetCurrentStoreAsync();
+                var store = await _storeService.GetStoreByIdAsync(order.StoreId);
                 var savedCard = await GetSavedCardAsync(customer, store, settings);
                 if (savedCard != null && string.Equals(savedCard.Id, cardId, StringComparison.OrdinalIgnoreCase))
                     await ForgetSavedCardAsync(customer, store, settings, false);
@@ -145,7 +145,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
                 var failureCode = (payment?.Failure?.Code ?? string.Empty).Trim().ToLowerInvariant();
                 var reason = string.Empty;
                 if (PayPlugFailureCode.All.Contains(failureCode))
-                    reason = await _localizationService.GetResourceAsync($"{PayPlugDefaults.ResourceStringsPrefix}Failure.{failureCode}", 0, false, string.Empty, true);
+                    reason = await _localizationService.GetResourceAsync($"{PayPlugDefaults.ResourceStringsPrefix}Failure.{failureCode}", (await _workContext.GetWorkingLanguageAsync()).Id, false, string.Empty, true);
 
                 if (string.IsNullOrWhiteSpace(reason))
                     reason = payment?.Failure?.Message ?? string.Empty;

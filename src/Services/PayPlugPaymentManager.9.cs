@@ -86,6 +86,8 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             if (string.IsNullOrWhiteSpace(method))
                 return;
 
+            var updatedOrder = await _orderService.GetOrderByIdAsync(order.Id);
+            order = updatedOrder;
             var customValues = new CustomValues();
             customValues.FillByXml(order.CustomValuesXml, false);
 
@@ -99,8 +101,6 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             if (!customValues.Any(p => p.Name == customname))
             {
                 customValues[customname] = method;
-                var updatedOrder = await _orderService.GetOrderByIdAsync(order.Id);
-                order = updatedOrder;
                 order.CustomValuesXml = customValues.SerializeToXml();
                 await _orderService.UpdateOrderAsync(order);
             }

@@ -20,6 +20,7 @@ using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
+using Nop.Services.Stores;
 using Nop.Services.Tax;
 
 namespace MelveVo.Plugin.Payments.PayPlugPayment.Services;
@@ -52,6 +53,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     private readonly IStaticCacheManager _staticCacheManager;
     private readonly IWorkContext _workContext;
     private readonly IStoreContext _storeContext;
+    private readonly IStoreService _storeService;
     private readonly IWebHelper _webHelper;
     private readonly ILogger _logger;
     private readonly CurrencySettings _currencySettings;
@@ -84,6 +86,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         IStaticCacheManager staticCacheManager,
         IWorkContext workContext,
         IStoreContext storeContext,
+        IStoreService storeService,
         IWebHelper webHelper,
         ILogger logger,
         CurrencySettings currencySettings,
@@ -110,6 +113,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         _staticCacheManager = staticCacheManager;
         _workContext = workContext;
         _storeContext = storeContext;
+        _storeService = storeService;
         _webHelper = webHelper;
         _logger = logger;
         _currencySettings = currencySettings;

@@ -28,8 +28,9 @@ public class StoreJobsTests(StoreFixture fixture)
     private Task<T> SettingAsync<T>(string key, int storeId = 0) =>
         fixture.WithServicesAsync(s => s.GetRequiredService<ISettingService>().GetSettingByKeyAsync<T>(key, default, storeId));
 
+    /// <summary>A resource of the seeded English language (id 1); empty when missing.</summary>
     private Task<string> ResourceAsync(string key) =>
-        fixture.WithServicesAsync(s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(key, 0, false, "", true));
+        fixture.WithServicesAsync(s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(key, 1, false, "", true));
 
     private Task SetSettingAsync(string key, string value) =>
         fixture.WithServicesAsync(s => s.GetRequiredService<ISettingService>().SetSettingAsync(key, value));
@@ -52,8 +53,11 @@ public class StoreJobsTests(StoreFixture fixture)
     {
         using var browser = new Browser();
         await fixture.WithServicesAsync(s => s.GetRequiredService<ILocalizationService>().DeleteLocaleResourcesAsync("EmptyCart"));
+        await fixture.WithServicesAsync(s => s.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(
+            new Dictionary<string, string> { ["PayPlugPayment.PaymentMethodDescription"] = "Edited by the admin" }));
         await browser.PostPageAsync("/admin/plugins/update");
         Assert.Equal("Your shopping cart is empty.", await ResourceAsync("EmptyCart"));
+        Assert.Equal("Edited by the admin", await ResourceAsync("PayPlugPayment.PaymentMethodDescription"));
 
         try
         {
@@ -98,6 +102,7 @@ public class StoreJobsTests(StoreFixture fixture)
         Assert.Contains("value=\"sk_live_job2\"", page);
         Assert.Contains("value=\"Order {AMOUNT} at the stand-in\"", page);
         Assert.Contains("value=\"bancontact\" checked=\"checked\"", page);
+        Assert.Contains("<small>Offer Bancontact at checkout</small>", page);
 
         await browser.GetPageAsync("/admin/storescope?storeId=1");
         try

@@ -84,9 +84,6 @@ public class LocalizationService(Repository<LocaleStringResource> resourceReposi
 
     public async Task<string> GetResourceAsync(string resourceKey, int languageId, bool logIfNotFound = true, string defaultValue = "", bool returnEmptyIfNotFound = false)
     {
-        if (languageId == 0)
-            languageId = (await workContext.GetWorkingLanguageAsync())?.Id ?? 0;
-
         var resource = await GetLocaleStringResourceByNameAsync(resourceKey, languageId, logIfNotFound);
         if (resource != null)
             return resource.ResourceValue;
