@@ -459,12 +459,12 @@ public class PayPlugPaymentController(
         var customer = await _workContext.GetCurrentCustomerAsync();
         var store = await _storeContext.GetCurrentStoreAsync();
         var settings = await _payPlugPaymentManager.LoadSettingsAsync(store.Id);
-        var ccmode = settings.CreateOrderMode;
+        var createOrderMode = settings.CreateOrderMode;
 
         var backToCheckout = Url.RouteUrl("Checkout");
         var backToCheckoutText = await _localizationService.GetResourceAsync("ZENDATRA.Plugin.Payments.PayPlug.BackToCheckout");
 
-        if (ccmode != CreateOrderMode.AfterPayment)
+        if (createOrderMode != CreateOrderMode.AfterPayment)
         {
             if (!isAjax)
                 return RedirectToRoute("CheckoutPaymentInfo");
@@ -729,10 +729,10 @@ public class PayPlugPaymentController(
             return await ConstructErrorViewAsync(warning, returnUrl, returnText);
         }
 
-        var guidText = _payPlugPaymentManager.GetOrderGuid(payment);
-        if (guidText != orderGuid)
+        var paymentOrderGuid = _payPlugPaymentManager.GetOrderGuid(payment);
+        if (paymentOrderGuid != orderGuid)
         {
-            await _logger.ErrorAsync($"PayPlug return guid mismatch payment={paymentId} query={guidText} expected={orderGuid}");
+            await _logger.ErrorAsync($"PayPlug return guid mismatch payment={paymentId} query={paymentOrderGuid} expected={orderGuid}");
             var warning = await _localizationService.GetResourceAsync("ZENDATRA.Plugin.Payments.PayPlug.Error.AsyncNoPayment");
             return await ConstructErrorViewAsync(warning);
         }
@@ -947,8 +947,8 @@ public class PayPlugPaymentController(
             if (int.TryParse(payment.GetMetadata(PayPlugDefaults.MetadataStoreId), out var originalStoreId) && originalStoreId > 0 && originalStoreId != store.Id)
                 payment = await _payPlugPaymentManager.GetPaymentAsync(paymentId, originalStoreId, notification.IsLive);
 
-            var guidText = _payPlugPaymentManager.GetOrderGuid(payment);
-            if (guidText == null)
+            var paymentOrderGuid = _payPlugPaymentManager.GetOrderGuid(payment);
+            if (paymentOrderGuid == null)
             {
                 if (_showDebugInfo)
                 {
@@ -959,7 +959,7 @@ public class PayPlugPaymentController(
 
             var status = PayPlugPaymentStatus.FromPayment(payment);
             var mode = payment.GetMetadata(PayPlugDefaults.MetadataMode) ?? string.Empty;
-            var order = await _orderService.GetOrderByGuidAsync(guidText.Value);
+            var order = await _orderService.GetOrderByGuidAsync(paymentOrderGuid.Value);
 
             if (order == null)
             {
@@ -976,11 +976,11 @@ public class PayPlugPaymentController(
                         return Ok();
 
                     await _workContext.SetCurrentCustomerAsync(customer);
-                    (order, _) = await CreateOrderFromPaymentAsync(customer, store, guidText.Value, payment);
+                    (order, _) = await CreateOrderFromPaymentAsync(customer, store, paymentOrderGuid.Value, payment);
                 }
                 else
                 {
-                    order = await _payPlugPaymentManager.GetNopCommerceOrderAsync(guidText.Value.ToString());
+                    order = await _payPlugPaymentManager.GetNopCommerceOrderAsync(paymentOrderGuid.Value.ToString());
                 }
             }
 
@@ -988,7 +988,7 @@ public class PayPlugPaymentController(
             {
                 if (_showDebugInfo)
                 {
-                    await Log($"Webhook order not found payment={paymentId} guid={guidText} status={status}.");
+                    await Log($"Webhook order not found payment={paymentId} guid={paymentOrderGuid} status={status}.");
                 }
                 return Ok();
             }

@@ -328,8 +328,8 @@ public class PayPlugPaymentSettingsController : BaseAdminController
                 $"CreateOrderMode={payPlugPaymentSettings.CreateOrderMode}, Integrated={payPlugPaymentSettings.UseIntegratedPayment}, Methods={payPlugPaymentSettings.EnabledMethods}");
         }
 
-        var message2 = await _localizationService.GetResourceAsync("Plugins.Payments.PayPlug.Success");
-        SuccessNotification(message2);
+        var successMessage = await _localizationService.GetResourceAsync("Plugins.Payments.PayPlug.Success");
+        SuccessNotification(successMessage);
         return await Configure();
     }
 

@@ -53,7 +53,7 @@ public interface IPayPlugPaymentManager
 
     Guid? GetOrderGuid(Domain.Api.PayPlugPayment payment);
 
-    Task<Order> GetNopCommerceOrderAsync(string orderGuidstr);
+    Task<Order> GetNopCommerceOrderAsync(string orderGuidText);
 
     Task CheckPaymentAsync(Domain.Api.PayPlugPayment payment, Order order);
 

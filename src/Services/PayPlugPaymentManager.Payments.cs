@@ -84,10 +84,10 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
             var requiresShipping = await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart);
             var shippingAddress = requiresShipping ? await _customerService.GetCustomerShippingAddressAsync(customer) : null;
-            var pickupPointsDto = await _genericAttributeService.GetAttributeAsync<PickupPoint>(
+            var pickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(
             customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
             var (billing, shipping) = await BuildAddressesAsync(billingAddress, customer?.Email, language, shippingAddress, requiresShipping,
-                pickupPointsDto != null);
+                pickupPoint != null);
             var recurring = await IsRecurringCartAsync(cart);
 
             var idOrder = orderGuid.ToString("N")[..8].ToUpperInvariant();
@@ -186,11 +186,11 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             return !string.IsNullOrWhiteSpace(guid) && Guid.TryParse(guid, out var value) ? value : null;
         }
 
-        public virtual async Task<Order> GetNopCommerceOrderAsync(string orderGuidstr)
+        public virtual async Task<Order> GetNopCommerceOrderAsync(string orderGuidText)
         {
-            if (string.IsNullOrWhiteSpace(orderGuidstr)) return null;
+            if (string.IsNullOrWhiteSpace(orderGuidText)) return null;
 
-            if (!Guid.TryParse(orderGuidstr, out var orderGuid))
+            if (!Guid.TryParse(orderGuidText, out var orderGuid))
                 return null;
 
             var order = await _orderService.GetOrderByGuidAsync(orderGuid);

@@ -12,7 +12,7 @@ using PayPlugPayment = MelveVo.Plugin.Payments.PayPlugPayment.Domain.Api.PayPlug
 
 public partial class PayPlugPaymentManager : IPayPlugPaymentManager
 {
-    public async Task applyAsync(
+    public async Task ApplyRefundsAsync(
         PayPlugPayment payment,
         Order order)
     {

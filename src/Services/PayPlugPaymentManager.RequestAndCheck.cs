@@ -205,7 +205,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         {
             case PayPlugPaymentStatus.Paid:
                 await MarkAsPaidAsync(payment, order);
-                await applyAsync(payment, order);
+                await ApplyRefundsAsync(payment, order);
                 break;
             case PayPlugPaymentStatus.Authorized:
                 await MarkAsAuthorizedAsync(payment, order);

@@ -129,7 +129,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     /// <summary>
     /// Writes a debug message to the <see cref="ZENDATRALogger"/> when debug info is enabled.
     /// </summary>
-    private async Task LogZendatraCoexistAsync(string message)
+    private async Task LogZendatraDebugAsync(string message)
     {
         if (!_showDebugInfo || !await _zendatraLogger.IsEnabledAsync())
             return;
@@ -389,7 +389,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         var cents = PayPlugMoney.ToCents(eurAmount);
 
         if (_showDebugInfo)
-            await LogZendatraCoexistAsync($"{amountInPrimaryCurrency}{primaryCurrency?.CurrencyCode}{cents}{conversion}");
+            await LogZendatraDebugAsync($"{amountInPrimaryCurrency}{primaryCurrency?.CurrencyCode}{cents}{conversion}");
 
         return cents;
     }
