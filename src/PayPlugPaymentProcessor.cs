@@ -95,8 +95,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
             try
             {
                 var httpSession = _httpContextAccessor.HttpContext?.Session;
-                Guid savedOrderGuid;
-                savedOrderGuid = httpSession != null ? await httpSession.GetAsync<Guid>(PayPlugDefaults.SessionToken) : Guid.Empty;
+                var savedOrderGuid = httpSession != null ? await httpSession.GetAsync<Guid>(PayPlugDefaults.SessionToken) : Guid.Empty;
 
                 if (httpSession != null)
                     await httpSession.RemoveAsync(PayPlugDefaults.SessionToken);
@@ -440,7 +439,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
                 SerialNumber = string.Empty
             }, 0);
 
-            var paymentSettings = EngineContext.Current.Resolve<Nop.Core.Domain.Payments.PaymentSettings>();
+            var paymentSettings = EngineContext.Current.Resolve<PaymentSettings>();
             if (!paymentSettings.ActivePaymentMethodSystemNames.Contains(PluginDescriptor.SystemName))
             {
                 paymentSettings.ActivePaymentMethodSystemNames.Add(PluginDescriptor.SystemName);
@@ -457,7 +456,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
 
             await _settingService.DeleteSettingAsync<PayPlugPaymentSettings>();
 
-            var paymentSettings = EngineContext.Current.Resolve<Nop.Core.Domain.Payments.PaymentSettings>();
+            var paymentSettings = EngineContext.Current.Resolve<PaymentSettings>();
             if (paymentSettings.ActivePaymentMethodSystemNames.Contains(PluginDescriptor.SystemName))
             {
                 paymentSettings.ActivePaymentMethodSystemNames.Remove(PluginDescriptor.SystemName);

@@ -128,7 +128,7 @@ public class PayPlugPaymentViewComponent : NopViewComponent
 
         bool directCheckout = settings.PaymentFlow == PaymentFlow.DirectCheckout;
 
-        /*—— (A) skip validation when flow = Integrated & mode = BeforePayment ——*/
+        /*—— skip validation when flow = Integrated & mode = BeforePayment ——*/
         if (!directCheckout && settings.CreateOrderMode == CreateOrderMode.BeforePayment)
             return await ViewAsync(viewPath, model);
 
@@ -251,7 +251,7 @@ public class PayPlugPaymentViewComponent : NopViewComponent
         Nop.Core.Domain.Common.Address? billingAddress,
         decimal orderTotal)   // в nop ShoppingCartTotal = decimal
     {
-        /* (B-1) амount, mode */
+        /* amount, mode */
         model.TestMode          = _payPlugPaymentManager.IsTestMode(settings);
         model.UseIntegratedPayment = settings.UseIntegratedPayment;
 
@@ -266,7 +266,7 @@ public class PayPlugPaymentViewComponent : NopViewComponent
             return;            // показ формы пропустит блок методов
         }
 
-        /* (B-2) авторизованные payment-методы */
+        /* авторизованные payment-методы */
         bool isRecurring = await _payPlugPaymentManager.IsRecurringCartAsync(cart);
         IList<string> methodIds;
         try

@@ -168,7 +168,7 @@ public class PayPlugPaymentController(
     /// <param name="orderId">nopCommerce order identifier.</param>
     private string CreateOrderCreationUrl(int orderId)
     {
-        return Url.RouteUrl(PayPlugDefaults.RedirectHandlerRoute, new { orderId = orderId });
+        return Url.RouteUrl(PayPlugDefaults.RedirectHandlerRoute, new { orderId });
     }
 
     /// <summary>
@@ -178,7 +178,7 @@ public class PayPlugPaymentController(
     private static bool IsPayPlugPaymentIdentifier(string value)
     {
         return !string.IsNullOrWhiteSpace(value)
-            && value.StartsWith("pay_", StringComparison.OrdinalIgnoreCase);
+            && value.StartsWith(PayPlugDefaults.TokenIdPrefix, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -952,7 +952,7 @@ public class PayPlugPaymentController(
             {
                 if (_showDebugInfo)
                 {
-                    await Log($"Webhook skip Q4 payment={paymentId} without guid");
+                    await Log($"Webhook skip payment={paymentId} without guid");
                 }
                 return Ok();
             }

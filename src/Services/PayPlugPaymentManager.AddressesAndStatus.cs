@@ -118,7 +118,7 @@ await _orderProcessingService.MarkOrderAsPaidAsync(order!);
 await AppendPaymentStateNoteAsync(order, payment);
 }
 
-public async Task SaveSavedCardAsync(Nop.Core.Domain.Customers.Customer? customer, PayPlugCard? card,
+public async Task SaveSavedCardAsync(Customer? customer, PayPlugCard? card,
 int storeId, PayPlugPaymentSettings settings)
 {
 if (customer == null || card == null || string.IsNullOrWhiteSpace(card.Id)) return;

@@ -31,15 +31,14 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             PayPlugMethodSelection selection = null)
         {
             if (order is null)
-                throw new ArgumentNullException($"{nameof(order)}");
+                throw new ArgumentNullException(nameof(order));
 
             var settings = await LoadSettingsAsync(order.StoreId);
             var apiKey = GetApiKey(settings);
-            // 2.Resolution=> [ui data ]
             selection ??= GetSelectionFromOrder(order);
             if (settings.PaymentFlow != PaymentFlow.DirectCheckout)
                 selection = new PayPlugMethodSelection(); // ==> reste ==> forcee ==> redirect 
-            // 3. Construire la demande POST api paiement
+            // Construire la demande POST api paiement
 
             var amountCents = await ToEurCentsAsync(order.OrderTotal, order);
             var language = await ResolveLanguageAsync(order.CustomerLanguageId);
@@ -53,7 +52,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
                  billing, shipping, settings, BuildMetadata(order.OrderGuid, customer, store, CreateOrderMode.BeforePayment.ToString()), returnUrl, cancelUrl, amountCents, customer, store, recurring);
 
             var isOney = PayPlugMethodId.IsOney(selection.Method);
-            // SDK v3 & Api: paymentContext ne doit etre transmis que pour Oney (3X/4X). [v3.4]
+            // SDK v3 & Api: paymentContext ne doit etre transmis que pour Oney (3X/4X).
             if (isOney) request.PaymentContext = await GetContextAsync(order, store, amountCents, settings);
             if (_showDebugInfo)
             {
@@ -70,7 +69,6 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
 
             var settings = await LoadSettingsAsync(store.Id);
             var apiKey = GetApiKey(settings);
-            // 2- Resolutiom data place-commande
             selection ??= new PayPlugMethodSelection();
             if (settings.PaymentFlow != PaymentFlow.DirectCheckout)
                 selection = new PayPlugMethodSelection(); // => reste => force => redirect .
@@ -94,7 +92,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             var request = await BuildCreatePaymentRequestAsync(selection, BuildDescription(settings, idOrder), billing,
                  shipping, settings, BuildMetadata(orderGuid, customer, store, CreateOrderMode.AfterPayment.ToString()), returnUrl, cancelUrl, amountCents, customer, store, recurring);
             var isOney = PayPlugMethodId.IsOney(selection.Method);
-            // SDK v3 & Api: paymentContext ne doit etre transmis que pour Oney (3X/4X). [v3.4]
+            // SDK v3 & Api: paymentContext ne doit etre transmis que pour Oney (3X/4X).
             if (isOney) request.PaymentContext = await GetContextAsync(cart, customer, store, amountCents, settings);
 
             if (_showDebugInfo)
@@ -114,7 +112,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             settings ??= await LoadSettingsAsync(initialOrder.StoreId);
 
             var apiKey = GetApiKey(settings);
-            // 2- Recuperation carte
+            // Recuperation carte
             var customer = await _customerService.GetCustomerByIdAsync(initialOrder.CustomerId);
             var store = await _storeService.GetStoreByIdAsync(initialOrder.StoreId);
             var cardId = IsSavedCardId(initialOrder.SubscriptionTransactionId) ? initialOrder.SubscriptionTransactionId : null;
@@ -125,7 +123,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             }
             if (cardId is null)
                 throw new NopException(await _localizationService.GetResourceAsync(PayPlugDefaults.SelectedPaymentInfoCardUnavailableLocaleKey));
-            // 4 debit en cours
+            // Debit en cours
             var orderTotal = processPaymentRequest.OrderTotal > decimal.Zero ? processPaymentRequest.OrderTotal : initialOrder.OrderTotal;
             var amountCents = await ToEurCentsAsync(orderTotal, initialOrder);
             var language = await ResolveLanguageAsync(initialOrder.CustomerLanguageId);

@@ -49,8 +49,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             if (await IsRecurringOrderAsync(order) &&
                 !string.Equals(order.SubscriptionTransactionId, card.Id, StringComparison.OrdinalIgnoreCase))
             {
-                var updatedOrder = await _orderService.GetOrderByIdAsync(order.Id);
-                order = updatedOrder;
+                order = await _orderService.GetOrderByIdAsync(order.Id);
                 order.SubscriptionTransactionId = card.Id;
                 await _orderService.UpdateOrderAsync(order);
 
@@ -86,8 +85,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment.Services
             if (string.IsNullOrWhiteSpace(method))
                 return;
 
-            var updatedOrder = await _orderService.GetOrderByIdAsync(order.Id);
-            order = updatedOrder;
+            order = await _orderService.GetOrderByIdAsync(order.Id);
             var customValues = new CustomValues();
             customValues.FillByXml(order.CustomValuesXml, false);
 

@@ -12,7 +12,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
     /// <summary>
     /// Stores a human-readable update of the payment state on an order.
     /// </summary>
-    public async Task AppendPaymentStateNoteAsync(Nop.Core.Domain.Orders.Order order, MelveVo.Plugin.Payments.PayPlugPayment.Domain.Api.PayPlugPayment payment)
+    public async Task AppendPaymentStateNoteAsync(Order order, Domain.Api.PayPlugPayment payment)
     {
         var note = new StringBuilder();
         note.AppendLine("PayPlug state update (production service path)");

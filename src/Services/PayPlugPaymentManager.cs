@@ -483,9 +483,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         if (days > 60)
             days = 60;
 
-        var date = DateTime.UtcNow;
-        date = date.AddDays(days);
-        return date.ToString("", CultureInfo.InvariantCulture);
+        return DateTime.UtcNow.AddDays(days).ToString("", CultureInfo.InvariantCulture);
     }
 
     #endregion
