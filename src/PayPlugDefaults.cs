@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Payments.PayPlugPayment
         /// <summary>
         /// The prefix of payment identifiers.
         /// </summary>
-        public static string TokenIdPrefix { get; } = "pay_";
+        public static string PaymentIdPrefix { get; } = "pay_";
 
         /// <summary>
         /// The prefix of saved card identifiers.

@@ -178,7 +178,7 @@ public class PayPlugPaymentController(
     private static bool IsPayPlugPaymentIdentifier(string value)
     {
         return !string.IsNullOrWhiteSpace(value)
-            && value.StartsWith(PayPlugDefaults.TokenIdPrefix, StringComparison.OrdinalIgnoreCase);
+            && value.StartsWith(PayPlugDefaults.PaymentIdPrefix, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -164,7 +164,7 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
             await LogAsync($"PayPlug processing order #{order.Id}. Current Nop status={order.PaymentStatus}, PayPlug payment={payment.Id}, desired PayPlug status={desiredStatus}, current PayPlug status={currentStatus}, method={paymentMethod}");
 
         var updated = false;
-        if (IsTokenId(payment.Id) && !string.Equals(order.AuthorizationTransactionId, payment.Id, StringComparison.OrdinalIgnoreCase))
+        if (IsPaymentId(payment.Id) && !string.Equals(order.AuthorizationTransactionId, payment.Id, StringComparison.OrdinalIgnoreCase))
         {
             order.AuthorizationTransactionId = payment.Id;
             updated = true;

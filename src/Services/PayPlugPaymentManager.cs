@@ -137,9 +137,9 @@ public partial class PayPlugPaymentManager : IPayPlugPaymentManager
         _zendatraLogger.Log(message, ZENDATRALogger.CONST_BEHAVIOR_COMMON, source: PayPlugDefaults.ZendatraLogSource);
     }
 
-    /// <summary>True when <paramref name="tokenId"/> starts with the token prefix.</summary>
-    private static bool IsTokenId(string tokenId)
-        => !string.IsNullOrWhiteSpace(tokenId) && tokenId.StartsWith(PayPlugDefaults.TokenIdPrefix, StringComparison.OrdinalIgnoreCase);
+    /// <summary>True when <paramref name="paymentId"/> starts with the payment id prefix.</summary>
+    private static bool IsPaymentId(string paymentId)
+        => !string.IsNullOrWhiteSpace(paymentId) && paymentId.StartsWith(PayPlugDefaults.PaymentIdPrefix, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>True when <paramref name="cardId"/> is a saved card id.</summary>
     private static bool IsSavedCardId(string cardId)
